@@ -254,7 +254,7 @@ public static class SaveManager
                             block = Block.Create(typeId, health, rotation);
                         }
                         
-                        chunk.Blocks[x, y, z] = block;
+                        chunk.SetBlock(x, y, z, block);
                     }
                 }
             }

@@ -477,7 +477,7 @@ public partial class FlightModeState
             // Draw bar visualization - scale relative to 16.67ms budget (100% = full frame)
             float barWidth = (float)(kvp.Value / 16.67 * 100); // 100% bar = full frame budget
             barWidth = MathHelper.Clamp(barWidth, 0, 100);
-            var barColor = new Color(color.R, color.G, color.B, 80);
+            var barColor = new Color(color.R, color.G, color.B, (byte)80);
             _spriteBatch.Draw(_pixelTexture, new Rectangle(x + 170, y + 2, (int)barWidth, lineHeight - 4), barColor);
 
             string displayValue = $"{itemName}: {kvp.Value:F2} ms";

@@ -6,8 +6,6 @@ using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
 using StarmadeRemake.AI;
 using StarmadeRemake.Core;
-using StarmadeRemake.Graphics;
-using StarmadeRemake.Planetary;
 using StarmadeRemake.Voxels;
 using StarmadeRemake.World;
 using StarmadeRemake.Networking;

@@ -2,11 +2,8 @@ using System;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
-using StarmadeRemake.Blocks;
 using StarmadeRemake.Core;
 using StarmadeRemake.Rendering;
-using StarmadeRemake.Ships;
-using StarmadeRemake.Systems;
 using StarmadeRemake.World;
 
 namespace StarmadeRemake.GameStates;

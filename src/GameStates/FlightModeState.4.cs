@@ -6,7 +6,6 @@ using StarmadeRemake.Core;
 using StarmadeRemake.Rendering;
 using StarmadeRemake.Voxels;
 using StarmadeRemake.World;
-using StarmadeRemake.Physics;
 
 namespace StarmadeRemake.GameStates;
 

@@ -4,14 +4,12 @@ using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
 using StarmadeRemake.World;
-using StarmadeRemake.Entities;
 using StarmadeRemake.Voxels;
 using StarmadeRemake.Rendering;
 using StarmadeRemake.Core;
 using StarmadeRemake.Networking;
 using StarmadeRemake.AI;
 using StarmadeRemake.Combat;
-using StarmadeRemake.Construction;
 
 namespace StarmadeRemake.GameStates;
 

@@ -589,7 +589,7 @@ namespace StarmadeRemake.Rendering
                     // bound.
                     value = MathHelper.Clamp(value / 2f, 0f, 1f);
                     byte brightness = (byte)(value * 255);
-                    pixels[y * size + x] = new Color(brightness, brightness, brightness, 255);
+                    pixels[y * size + x] = new Color(brightness, brightness, brightness, (byte)255);
                 }
             }
 

@@ -25,24 +25,24 @@ namespace StarmadeRemake.Rendering
         public static BlockFaceTextures TopBottomSides(string top, string bottom, string sides)
         {
             var faces = new BlockFaceTextures();
-            faces.Faces[(int)BlockFace.TopY] = top;
-            faces.Faces[(int)BlockFace.BottomY] = bottom;
-            faces.Faces[(int)BlockFace.RightX] = sides;
-            faces.Faces[(int)BlockFace.SideX] = sides;
-            faces.Faces[(int)BlockFace.FrontZ] = sides;
-            faces.Faces[(int)BlockFace.BackZ] = sides;
+            faces.Faces[(int)BlockFace.Top] = top;
+            faces.Faces[(int)BlockFace.Bottom] = bottom;
+            faces.Faces[(int)BlockFace.Right] = sides;
+            faces.Faces[(int)BlockFace.Left] = sides;
+            faces.Faces[(int)BlockFace.Front] = sides;
+            faces.Faces[(int)BlockFace.Back] = sides;
             return faces;
         }
 
         public static BlockFaceTextures AllFaces(string front, string back, string top, string bottom, string right, string left)
         {
             var faces = new BlockFaceTextures();
-            faces.Faces[(int)BlockFace.FrontZ] = front;
-            faces.Faces[(int)BlockFace.BackZ] = back;
-            faces.Faces[(int)BlockFace.TopY] = top;
-            faces.Faces[(int)BlockFace.BottomY] = bottom;
-            faces.Faces[(int)BlockFace.RightX] = right;
-            faces.Faces[(int)BlockFace.SideX] = left;
+            faces.Faces[(int)BlockFace.Front] = front;
+            faces.Faces[(int)BlockFace.Back] = back;
+            faces.Faces[(int)BlockFace.Top] = top;
+            faces.Faces[(int)BlockFace.Bottom] = bottom;
+            faces.Faces[(int)BlockFace.Right] = right;
+            faces.Faces[(int)BlockFace.Left] = left;
             return faces;
         }
 

@@ -170,8 +170,8 @@ namespace StarmadeRemake.Rendering
         {
             // Shaders are never enabled without a loaded planet shader. The ring flag does not
             // check its shader, but DrawRings also requires _ringShader to be non-null.
-            _useShaders = quality >= GraphicsQuality.Balanced && _planetShader != null;
-            _ringShadersEnabled = quality >= GraphicsQuality.Balanced;
+            _useShaders = quality >= GraphicsQuality.Medium && _planetShader != null;
+            _ringShadersEnabled = quality >= GraphicsQuality.Medium;
         }
 
         public void SetAtmosphereEnabled(bool enabled)

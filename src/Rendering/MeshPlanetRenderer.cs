@@ -195,7 +195,7 @@ namespace StarmadeRemake.Rendering
             byte r = (byte)(roughness * 255);
             byte a = (byte)(ao * 255);
             for (int i = 0; i < pixels.Length; i++)
-                pixels[i] = new Color(m, r, a, 255);
+                pixels[i] = new Color(m, r, a, (byte)255);
             tex.SetData(pixels);
             return tex;
         }
@@ -280,10 +280,7 @@ namespace StarmadeRemake.Rendering
              // If the format is block-compressed, we MUST decompress it before reading its pixel data.
              bool isCompressed = firstTexture.Format == SurfaceFormat.Dxt1 ||
                                  firstTexture.Format == SurfaceFormat.Dxt3 ||
-                                 firstTexture.Format == SurfaceFormat.Dxt5 ||
-                                 firstTexture.Format == SurfaceFormat.Bc4 ||
-                                 firstTexture.Format == SurfaceFormat.Bc5 ||
-                                 firstTexture.Format == SurfaceFormat.Bc7;
+                                 firstTexture.Format == SurfaceFormat.Dxt5;
 
              var processedTextures = textures;
              var decompressedList = new List<Texture2D>();
@@ -1104,10 +1101,7 @@ namespace StarmadeRemake.Rendering
 
             bool isCompressed = original.Format == SurfaceFormat.Dxt1 ||
                                 original.Format == SurfaceFormat.Dxt3 ||
-                                original.Format == SurfaceFormat.Dxt5 ||
-                                original.Format == SurfaceFormat.Bc4 ||
-                                original.Format == SurfaceFormat.Bc5 ||
-                                original.Format == SurfaceFormat.Bc7;
+                                original.Format == SurfaceFormat.Dxt5;
 
             // Determine target resolution based on quality setting
             int targetSize = _terrainTextureQuality switch

@@ -64,7 +64,7 @@ public class WormholeRenderer : IDisposable
     {
         // Only HIGH quality and above uses the shader; everything below uses the BasicEffect
         // fallback.
-        _shadersEnabled = quality >= GraphicsQuality.HIGH;
+        _shadersEnabled = quality >= GraphicsQuality.High;
     }
 
     public void LoadContent(ContentManager content)

@@ -222,8 +222,7 @@ namespace StarmadeRemake.Voxels
             foreach (var chunkData in Chunks)
             {
                 var coord = new Point3(chunkData.ChunkX, chunkData.ChunkY, chunkData.ChunkZ);
-                // The new chunk's block array is filled directly below, not through SetBlock, so
-                // BlockCount and HasTransparentBlocks stay at their empty defaults.
+                // Blocks are set through SetBlock, so BlockCount and HasTransparentBlocks follow them.
                 var chunk = new ShipChunk(coord);
                 
                 for (int x = 0; x < ShipChunk.Size; x++)
@@ -236,8 +235,8 @@ namespace StarmadeRemake.Voxels
                             // rows throws an index error here.
                             var bd = chunkData.Blocks[x][y][z];
                             // Restore block with its exact rotation and color from blueprint
-                            chunk.Blocks[x, y, z] = Block.Create(bd.TypeId, bd.Health, bd.Rotation, 
-                                bd.TintPacked.HasValue ? new Color(bd.TintPacked.Value) : null);
+                            chunk.SetBlock(x, y, z, Block.Create(bd.TypeId, bd.Health, bd.Rotation, 
+                                bd.TintPacked.HasValue ? new Color(bd.TintPacked.Value) : null));
                         }
                     }
                 }

@@ -12,5 +12,8 @@ public enum CelestialBodyType
     Station,
     GasGiant,
     IceGiant,
-    DwarfPlanet
+    DwarfPlanet,
+    None,
+    TerrestrialPlanet,
+    OceanPlanet
 }

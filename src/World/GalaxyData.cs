@@ -1,5 +1,4 @@
 using Microsoft.Xna.Framework;
-using StarmadeRemake.Networking.Protocol;
 using System;
 using System.Linq;
 

@@ -34,7 +34,7 @@ public struct VertexPositionColorNormal : IVertexType
 
 public class PlanetChunk : IDisposable
 {
-    public ChunkCoord3D Coord { get; }
+    public Point3 Coord { get; }
     public Block[,,] Blocks { get; } // 16x16x16
 
     public bool IsDirty { get; set; } = true;
@@ -48,7 +48,7 @@ public class PlanetChunk : IDisposable
 
     private readonly VoxelPlanet _planet;
 
-    public PlanetChunk(ChunkCoord3D coord, VoxelPlanet planet)
+    public PlanetChunk(Point3 coord, VoxelPlanet planet)
     {
         Coord = coord;
         _planet = planet;
