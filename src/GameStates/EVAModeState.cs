@@ -306,8 +306,9 @@ public class EVAModeState : IGameState
     /// </summary>
     public bool HandleEscape()
     {
-        // Let Update handle ESC
-        return false;
+        // Update handles ESC (it toggles the mouse capture); true keeps Game1 from leaving to the
+        // main menu.
+        return true;
     }
     
     public void DrawUI(SpriteBatch spriteBatch)
