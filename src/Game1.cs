@@ -61,6 +61,7 @@ public class Game1 : Game
     private AudioManager _audioManager;
     
     private string _saveStatusMessage = "";
+    private BitmapFont _statusFont;
     private float _saveStatusTimer = 0f;
     private const float SaveStatusDuration = 3f;
     
@@ -286,6 +287,7 @@ public class Game1 : Game
         _spriteBatch = new SpriteBatch(GraphicsDevice);
         
         _pixelTexture = new Texture2D(GraphicsDevice, 1, 1);
+        _statusFont = new BitmapFont(GraphicsDevice, 12, 20);
         _pixelTexture.SetData(new[] { Color.White });
         
         _blockTextureAtlas = new BlockTextureAtlas(GraphicsDevice);
@@ -1439,6 +1441,7 @@ public class Game1 : Game
         pixelTexture.SetData(new[] { Color.White });
         var bgRect = new Rectangle((int)(x - 20), (int)(y - 10), (int)(maxWidth + 40), 40);
         _spriteBatch.Draw(pixelTexture, bgRect, shadowColor);
+        _statusFont.DrawText(_spriteBatch, _saveStatusMessage, new Vector2(x, y), Color.White * displayAlpha);
 
         _spriteBatch.End();
         pixelTexture.Dispose();
@@ -1762,6 +1765,7 @@ public class Game1 : Game
         _playerShip?.DisposeMeshes();
         _blockTexture?.Dispose();
         _pixelTexture?.Dispose();
+        _statusFont?.Dispose();
         _sceneTarget?.Dispose();
         _bloomTarget1?.Dispose();
         _bloomTarget2?.Dispose();
