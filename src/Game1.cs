@@ -287,8 +287,8 @@ public class Game1 : Game
         _spriteBatch = new SpriteBatch(GraphicsDevice);
         
         _pixelTexture = new Texture2D(GraphicsDevice, 1, 1);
-        _statusFont = new BitmapFont(GraphicsDevice, 12, 20);
         _pixelTexture.SetData(new[] { Color.White });
+        _statusFont = new BitmapFont(GraphicsDevice, 12, 20);
         
         _blockTextureAtlas = new BlockTextureAtlas(GraphicsDevice);
         // Procedural tiles are registered before LoadAndBuild so the built atlas includes them
