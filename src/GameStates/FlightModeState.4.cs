@@ -42,12 +42,12 @@ public partial class FlightModeState : IGameState
         if (isAligned)
         {
             // Inner pulsing circle when aligned
-            DrawCircle(position, markerSize / 2, color, 2);
+            DrawCircleOutline(position, markerSize / 2, color, 2);
             
             // Pulsing outer ring
             float pulse = (MathF.Sin((float)Time.TotalTime * 4f) + 1f) * 0.5f;
             Color pulseColor = color * (0.5f + pulse * 0.5f);
-            DrawCircle(position, (int)(markerSize * (0.8f + pulse * 0.2f)), pulseColor, 1);
+            DrawCircleOutline(position, (int)(markerSize * (0.8f + pulse * 0.2f)), pulseColor, 1);
         }
         
         // Target name below marker

@@ -395,6 +395,8 @@ public partial class FlightModeState
         _warpExitTime = 0f;
         _warpExiting = false;
         _game.Galaxy.IsWarping = true;
+        // Other players see us leave the system; SendWarpInitiate sends nothing outside a session.
+        _game.NetworkManager?.SendWarpInitiate(_game.Galaxy.WarpTarget!.Seed, _game.Galaxy.WarpTarget.GalaxyPosition);
         _shipController.ClearReferenceBody();
         // The current system is unloaded and the ship is moved to the origin before travel, so a
         // stale reference body or old local position cannot carry into deep space.
@@ -557,6 +559,9 @@ public partial class FlightModeState
         _game.Galaxy.IsWarping = false;
         _game.Galaxy.WarpProgress = 0f;
         _game.Galaxy.WarpTarget = null;
+        // Every warp ends here, arrived or cancelled, so other players stop showing us as warping.
+        // After a cancel there is no active star and the seed is 0, as in SendLocalPlayerState.
+        _game.NetworkManager?.SendWarpComplete(_game.Galaxy.ActiveStar?.Seed ?? 0, _playerShip.Position);
         _shipController.Velocity = Vector3.Zero;
         _shipController.ClearReferenceBody();
     }
