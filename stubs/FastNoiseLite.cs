@@ -1,5 +1,5 @@
-// Stand-in for the outside FastNoise Lite noise library, which no package registry serves.
-// Written for this project from the way World/PlanetTerrainSampler.cs calls it; it holds only the
+// Stand-in for the outside noise library this class is named after, which no package registry
+// serves. Written for this project from the way World/PlanetTerrainSampler.cs calls it; it holds only the
 // members and enum values the sampler uses, with its own noise code (simplex-lattice gradient noise,
 // cellular noise, FBm and ridged fractal sums). Output of the real library is not reproduced: the
 // same seed and settings give the same field, different seeds give different fields, and every
