@@ -200,7 +200,7 @@ public static class TextureGenerator
     /// </summary>
     private static Color MiningLaser(int x, int y)
     {
-        float d = DistanceFromCenter(x, y - 3);
+        float d = DistanceFromCenter(x, y + 3);
         if (d < 2f) return Color.White;
         if (d < 3.5f) return new Color(255, 200, 120);
         if (y >= 9 && y <= 13 && (Math.Abs(x - 7.5f) == y - 8.5f || Math.Abs(x - 7.5f) == y - 10.5f)) return new Color(255, 230, 170);
