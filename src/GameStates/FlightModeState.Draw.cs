@@ -263,7 +263,7 @@ public partial class FlightModeState : IGameState
         const int lineHeight = 14;
 
         // Chat sits bottom left, right of the minimap and above the ship stats.
-        int chatX = 180;
+        int chatX = 200;
         int inputY = screenHeight - 130;
         float chatAlpha = _chatInputActive ? 1f : MathHelper.Clamp(_chatFadeTimer, 0f, 1f);
         if (chatAlpha > 0f && _chatMessages.Count > 0)
