@@ -67,7 +67,8 @@ public class BuildModeTests
 
         // The palette comes back from its file without ids the block database doesn't know.
         string? oldConfig = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
-        string dir = Path.Combine(Path.GetTempPath(), "buildmode-" + Guid.NewGuid());
+        // ApplicationData resolves only to a folder that exists.
+        string dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "buildmode-" + Guid.NewGuid())).FullName;
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", dir);
         try
         {
@@ -87,7 +88,7 @@ public class BuildModeTests
         finally
         {
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", oldConfig);
-            if (Directory.Exists(dir)) Directory.Delete(dir, true);
+            Directory.Delete(dir, true);
         }
     }
 }
