@@ -3,7 +3,7 @@ using Microsoft.Xna.Framework.Content;
 using StarmadeRemake.Core;
 using Xunit;
 
-namespace StarmadeRemake.Tests;
+namespace Game.Tests;
 
 public class AudioTests
 {
@@ -15,35 +15,40 @@ public class AudioTests
         var root = Directory.CreateTempSubdirectory("audio-settings").FullName;
         var dir = Path.Combine(root, "config");
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", dir);
+        try
+        {
 
-        var first = new AudioManager();
-        first.MasterVolume = 0.25f;
-        first.MusicVolume = 0.5f;
-        first.SfxVolume = 0f;
-        first.AmbientVolume = 1.5f; // out of range: kept as 1
+            var first = new AudioManager();
+            first.MasterVolume = 0.25f;
+            first.MusicVolume = 0.5f;
+            first.SfxVolume = 0f;
+            first.AmbientVolume = 1.5f; // out of range: kept as 1
 
-        var second = new AudioManager();
-        second.LoadSettings();
-        Assert.Equal(0.25f, second.MasterVolume);
-        Assert.Equal(0.5f, second.MusicVolume);
-        Assert.Equal(0f, second.SfxVolume);
-        Assert.Equal(1f, second.AmbientVolume);
+            var second = new AudioManager();
+            second.LoadSettings();
+            Assert.Equal(0.25f, second.MasterVolume);
+            Assert.Equal(0.5f, second.MusicVolume);
+            Assert.Equal(0f, second.SfxVolume);
+            Assert.Equal(1f, second.AmbientVolume);
 
-        // A damaged file keeps the defaults instead of failing the start-up.
-        var path = Path.Combine(dir, "StarmadeRemake", "audio.json");
-        Assert.True(File.Exists(path));
-        File.WriteAllText(path, "{ not json");
-        var third = new AudioManager();
-        third.LoadSettings();
-        Assert.Equal(new AudioManager().MasterVolume, third.MasterVolume);
-        Directory.Delete(root, true);
+            // A damaged file keeps the defaults instead of failing the start-up.
+            var path = Path.Combine(dir, "StarmadeRemake", "audio.json");
+            Assert.True(File.Exists(path));
+            File.WriteAllText(path, "{ not json");
+            var third = new AudioManager();
+            third.LoadSettings();
+            Assert.Equal(new AudioManager().MasterVolume, third.MasterVolume);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", TestEnvironment.ConfigHome);
+            Directory.Delete(root, true);
+        }
     }
 
     [Fact]
     public void PlayAndThrustCallsDoNotThrowWithoutAnAudioDevice()
     {
-        var dir = Directory.CreateTempSubdirectory("audio-play").FullName;
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", dir);
         var audio = new AudioManager();
         audio.LoadSettings();
         // No sound assets ship, so every sound is generated; without a device none can be made.
@@ -64,6 +69,5 @@ public class AudioTests
         audio.MasterVolume = 0.3f;
         audio.Update(1f);
         audio.Dispose();
-        Directory.Delete(dir, true);
     }
 }

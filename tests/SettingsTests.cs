@@ -1,25 +1,8 @@
-using System.Runtime.CompilerServices;
 using System.Text.Json;
 using StarmadeRemake.Core;
 using Xunit;
 
 namespace Game.Tests;
-
-/// <summary>
-/// Points ApplicationData at a fresh temporary folder before any test runs (on Linux .NET reads it
-/// from XDG_CONFIG_HOME), so the settings and saves the tests write never touch the user's own.
-/// Set once for the whole run, because SaveManager fixes its folder in its static constructor.
-/// </summary>
-internal static class TestAppData
-{
-    [ModuleInitializer]
-    internal static void Initialize()
-    {
-        var folder = Path.Combine(Path.GetTempPath(), "game-tests-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(folder);
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", folder);
-    }
-}
 
 public class SettingsTests
 {
