@@ -144,7 +144,7 @@ public class NebulaRenderer : IDisposable
             vertices.Count, BufferUsage.WriteOnly);
         _skyboxVertexBuffer.SetData(vertices.ToArray());
 
-        _skyboxIndexBuffer = new IndexBuffer(_device, typeof(short),
+        _skyboxIndexBuffer = new IndexBuffer(_device, IndexElementSize.SixteenBits,
             indices.Count, BufferUsage.WriteOnly);
         _skyboxIndexBuffer.SetData(indices.ToArray());
 
