@@ -1,0 +1,56 @@
+using StarmadeRemake;
+using StarmadeRemake.GameStates;
+using Xunit;
+
+namespace Game.Tests;
+
+/// <summary>
+/// Starts the real game in a window (under Xvfb where there is no screen; .ci/run starts one) and
+/// steps it frame by frame through every screen that the menu and flight keys lead to.
+/// </summary>
+public class StartTests
+{
+    private static void Frames(Game1 game, int count)
+    {
+        for (int i = 0; i < count; i++)
+            game.RunOneFrame();
+    }
+
+    [Fact]
+    public void GameStartsAndEveryScreenRunsFromFlight()
+    {
+        using var game = new Game1();
+        Frames(game, 3);
+        // The boot logo isn't there, so the boot screen hands over to the menu at once.
+        Assert.IsType<MainMenuState>(game.StateManager.CurrentState);
+
+        // NEW GAME, as the menu item does it.
+        game.StateManager.SwitchToImmediate<FlightModeState>();
+        Frames(game, 5);
+        Assert.IsType<FlightModeState>(game.StateManager.CurrentState);
+        Assert.NotNull(game.PlayerShip);
+
+        void Visit<T>() where T : class, IGameState
+        {
+            game.StateManager.SwitchTo<T>();
+            Frames(game, 4);
+            Assert.IsType<T>(game.StateManager.CurrentState);
+            game.StateManager.SwitchTo<FlightModeState>();
+            Frames(game, 2);
+            Assert.IsType<FlightModeState>(game.StateManager.CurrentState);
+        }
+
+        Visit<EVAModeState>();
+        Visit<BuildModeState>();
+        Visit<GalaxyMapState>();
+        Visit<SolarSystemMapState>();
+        Visit<UniverseMapState>();
+
+        game.StateManager.SwitchTo<SettingsMenuState>();
+        Frames(game, 3);
+        Assert.IsType<SettingsMenuState>(game.StateManager.CurrentState);
+        game.StateManager.SwitchTo<MultiplayerMenuState>();
+        Frames(game, 3);
+        Assert.IsType<MultiplayerMenuState>(game.StateManager.CurrentState);
+    }
+}
