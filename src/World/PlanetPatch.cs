@@ -21,7 +21,7 @@ namespace StarmadeRemake.World;
         /// At least 4 builds per frame; on a 16-core machine the limit is 8.
         /// </summary>
         private static readonly int MaxPatchesPerFrame = Math.Max(4, Environment.ProcessorCount / 2);
-        private static int _lastFrameNumber = -1;
+        private static long _lastFrameNumber = -1;
         
         private bool _disposed;
         
@@ -476,7 +476,8 @@ namespace StarmadeRemake.World;
             }
 
             // Limit how many meshes can be built per frame to prevent FPS drops
-            var currentFrame = Environment.TickCount / 16; // Approximate frame number
+            // Game time moves on once per frame, so a build that outlasts 16 ms can't reset the count.
+            var currentFrame = Time.TotalGameTime.Ticks;
             if (currentFrame != _lastFrameNumber)
             {
                 _patchesBuiltThisFrame = 0;
