@@ -171,13 +171,23 @@ public class AudioManager : IDisposable
         }
     }
 
-    private static SoundEffectInstance? CreateLoop(SoundEffect? effect)
+    private SoundEffectInstance? CreateLoop(SoundEffect? effect)
     {
-        if (effect == null)
+        if (effect == null || _audioUnavailable)
             return null;
-        var instance = effect.CreateInstance();
-        instance.IsLooped = true;
-        return instance;
+        try
+        {
+            var instance = effect.CreateInstance();
+            instance.IsLooped = true;
+            return instance;
+        }
+        catch (NoAudioHardwareException ex)
+        {
+            // The sound data loaded but OpenAL has no context to play it in: run on silently.
+            _audioUnavailable = true;
+            Console.WriteLine($"[Audio] No audio output, running silently: {ex.Message}");
+            return null;
+        }
     }
 
     /// <summary>
@@ -214,7 +224,8 @@ public class AudioManager : IDisposable
     {
         // A small random pitch keeps rapid fire from sounding identical.
         float pitch = (Random.Shared.NextSingle() - 0.5f) * 0.2f;
-        _laser?.Play(_masterVolume * _sfxVolume, pitch, 0f);
+        if (!_audioUnavailable)
+            _laser?.Play(_masterVolume * _sfxVolume, pitch, 0f);
     }
 
     public void SetIntenseProximity(float proximity) => _intenseTarget = MathHelper.Clamp(proximity, 0f, 1f);
