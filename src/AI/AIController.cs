@@ -71,7 +71,7 @@ namespace StarmadeRemake.AI
                     // For example, a scout at 500 m firing distance attacks from 1750 m and turns
                     // its drives off inside 1100 m.
                     _attackRange = firingDistance * 3.5f;
-                    _evadeRange = WorldConstants.MetersToWorld(2000f);
+                    _evadeRange = WorldConstants.MetersToWorld(200f);
                     _disengageRange = WorldConstants.MetersToWorld(150000f);
                     break;
 
@@ -79,7 +79,7 @@ namespace StarmadeRemake.AI
                     // Fighter: aggressive, closes to engage
                     _pursueRange = WorldConstants.MetersToWorld(40000f);
                     _attackRange = firingDistance * 3.5f;
-                    _evadeRange = WorldConstants.MetersToWorld(3000f);
+                    _evadeRange = WorldConstants.MetersToWorld(300f);
                     _disengageRange = WorldConstants.MetersToWorld(120000f);
                     break;
 
@@ -87,7 +87,7 @@ namespace StarmadeRemake.AI
                     // Gunship: heavier, widest pursuit
                     _pursueRange = WorldConstants.MetersToWorld(60000f);
                     _attackRange = firingDistance * 3.5f;
-                    _evadeRange = WorldConstants.MetersToWorld(4000f);
+                    _evadeRange = WorldConstants.MetersToWorld(400f);
                     _disengageRange = WorldConstants.MetersToWorld(150000f);
                     break;
             }
@@ -519,7 +519,7 @@ namespace StarmadeRemake.AI
             float shipPitchError = Vector3.Dot(turnVector, currentUp);
             // The cross product's parts along up and right give pitch and yaw error. Both are
             // sines of the angle, so they stay within -1 to 1.
-            float shipYawError = -Vector3.Dot(turnVector, currentRight);
+            float shipYawError = Vector3.Dot(turnVector, currentRight);
             
             float angularSpeed = 5f;
             

@@ -33,9 +33,9 @@ namespace StarmadeRemake.AI
         public Vector3 TargetVelocity { get; set; } = Vector3.Zero;
         public float Health { get; private set; } = 100f;
         /// <summary>
-        /// Starts at 100 until RecalculateHealth sets it from the real block count.
+        /// Starts unset (0) until RecalculateHealth sets it from the real block count.
         /// </summary>
-        public float MaxHealth { get; private set; } = 100f;
+        public float MaxHealth { get; private set; }
         public float DetectionRange { get; set; }
         public float CombatRange { get; set; }
         public bool NeedsMeshRebuild { get; private set; } = true;
