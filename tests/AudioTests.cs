@@ -51,7 +51,7 @@ public class AudioTests
     {
         var audio = new AudioManager();
         audio.LoadSettings();
-        // No sound assets ship, so every sound is generated; without a device none can be made.
+        // No sound assets ship, so every sound is a silent placeholder; without a device none can be made.
         audio.LoadContent(new ContentManager(new GameServiceContainer(), "Content"));
 
         audio.StartMusic();

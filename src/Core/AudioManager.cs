@@ -8,8 +8,8 @@ namespace StarmadeRemake.Core;
 /// <summary>
 /// Plays the game's music, the ship's ambience, the engine loop, turret lasers and the three
 /// proximity layers (intense drone, black hole, pulsar), and keeps the player's four volumes.
-/// Each sound is loaded from content when it exists and otherwise generated here as a short
-/// waveform. On a machine without an audio device everything runs on silently.
+/// Each sound is loaded from content when it exists and otherwise stands in as a short silent
+/// placeholder. On a machine without an audio device everything runs on silently.
 /// </summary>
 public class AudioManager : IDisposable
 {
@@ -122,17 +122,17 @@ public class AudioManager : IDisposable
     }
 
     /// <summary>
-    /// Loads every sound, one try per asset; a sound with no asset is generated instead.
+    /// Loads every sound, one try per asset; a sound with no asset gets a silent placeholder.
     /// </summary>
     public void LoadContent(ContentManager content)
     {
-        _music = LoadOrGenerate(content, "Audio/Music", GenerateMusic);
-        _ambient = LoadOrGenerate(content, "Audio/ShipAmbient", GenerateShipHum);
-        _engine = LoadOrGenerate(content, "Audio/Engine", GenerateEngine);
-        _laser = LoadOrGenerate(content, "Audio/Laser", GenerateLaser);
-        _intense = LoadOrGenerate(content, "Audio/IntenseDrone", GenerateIntenseDrone);
-        _blackHole = LoadOrGenerate(content, "Audio/BlackHole", GenerateBlackHoleRumble);
-        _pulsar = LoadOrGenerate(content, "Audio/Pulsar", GeneratePulsarPulses);
+        _music = LoadOrPlaceholder(content, "Audio/Music");
+        _ambient = LoadOrPlaceholder(content, "Audio/ShipAmbient");
+        _engine = LoadOrPlaceholder(content, "Audio/Engine");
+        _laser = LoadOrPlaceholder(content, "Audio/Laser");
+        _intense = LoadOrPlaceholder(content, "Audio/IntenseDrone");
+        _blackHole = LoadOrPlaceholder(content, "Audio/BlackHole");
+        _pulsar = LoadOrPlaceholder(content, "Audio/Pulsar");
 
         _musicInstance = CreateLoop(_music);
         _ambientInstance = CreateLoop(_ambient);
@@ -143,7 +143,7 @@ public class AudioManager : IDisposable
         ApplyVolumes();
     }
 
-    private SoundEffect? LoadOrGenerate(ContentManager content, string assetName, Func<float[]> generate)
+    private SoundEffect? LoadOrPlaceholder(ContentManager content, string assetName)
     {
         if (_audioUnavailable)
             return null;
@@ -154,12 +154,13 @@ public class AudioManager : IDisposable
         }
         catch (Exception)
         {
-            // No such asset: generated below
+            // No such asset: a silent placeholder below
         }
 
         try
         {
-            return new SoundEffect(ToPcm16(generate()), SampleRate, AudioChannels.Mono);
+            // A tenth of a second of 16-bit silence, the same for every missing sound
+            return new SoundEffect(new byte[SampleRate / 10 * 2], SampleRate, AudioChannels.Mono);
         }
         catch (Exception ex)
         {
@@ -307,198 +308,5 @@ public class AudioManager : IDisposable
         }
         _musicInstance = _ambientInstance = _engineInstance = _intenseInstance = _blackHoleInstance = _pulsarInstance = null;
         _music = _ambient = _engine = _laser = _intense = _blackHole = _pulsar = null;
-    }
-
-    // ---- Generated sounds: mono float samples in -1..1 at SampleRate. Loops are built so their
-    // end joins their start: tones have whole cycles over the loop or fade across the seam.
-
-    private static float[] Samples(float seconds) => new float[(int)(seconds * SampleRate)];
-
-    /// <summary>
-    /// Slow pad over four chords, 2 s each. Each chord sounds under a sin² window 4 s long, so
-    /// neighbouring chords cross-fade and the windows add up to 1; the last chord's window wraps
-    /// over the loop's start.
-    /// </summary>
-    private static float[] GenerateMusic()
-    {
-        float[][] chords =
-        {
-            new[] { 110.00f, 164.81f, 220.00f, 261.63f }, // A minor
-            new[] { 87.31f, 130.81f, 174.61f, 220.00f },  // F major
-            new[] { 130.81f, 196.00f, 261.63f, 329.63f }, // C major
-            new[] { 98.00f, 146.83f, 196.00f, 246.94f }   // G major
-        };
-        const float step = 2f;
-        var samples = Samples(chords.Length * step);
-        int n = samples.Length;
-        int window = (int)(2 * step * SampleRate);
-        for (int c = 0; c < chords.Length; c++)
-        {
-            int start = (int)(c * step * SampleRate);
-            for (int k = 0; k < window; k++)
-            {
-                float t = k / (float)SampleRate;
-                float w = MathF.Sin(MathF.PI * k / window);
-                w *= w;
-                float v = 0f;
-                foreach (float f in chords[c])
-                {
-                    // A slightly detuned second voice gives the pad a slow shimmer.
-                    v += MathF.Sin(MathHelper.TwoPi * f * t) + 0.5f * MathF.Sin(MathHelper.TwoPi * f * 1.003f * t);
-                }
-                samples[(start + k) % n] += 0.12f * w * v / chords[c].Length;
-            }
-        }
-        return samples;
-    }
-
-    /// <summary>
-    /// Low hum of the ship's systems: 50 Hz mains-like tone with harmonics and a slow beat
-    /// (whole cycles over 2 s), plus soft filtered noise.
-    /// </summary>
-    private static float[] GenerateShipHum()
-    {
-        var samples = Samples(2f);
-        var noise = FilteredNoise(samples.Length, 0.02f, 1);
-        for (int i = 0; i < samples.Length; i++)
-        {
-            float t = i / (float)SampleRate;
-            float beat = 0.8f + 0.2f * MathF.Sin(MathHelper.TwoPi * 1f * t);
-            float tone = MathF.Sin(MathHelper.TwoPi * 50f * t)
-                       + 0.5f * MathF.Sin(MathHelper.TwoPi * 100.5f * t)
-                       + 0.25f * MathF.Sin(MathHelper.TwoPi * 150f * t);
-            samples[i] = 0.25f * beat * tone + 0.3f * noise[i];
-        }
-        return samples;
-    }
-
-    /// <summary>
-    /// Engine roar: a rough 60 Hz sawtooth over louder low-passed noise. Pitch follows thrust.
-    /// </summary>
-    private static float[] GenerateEngine()
-    {
-        var samples = Samples(1f);
-        var noise = FilteredNoise(samples.Length, 0.08f, 2);
-        for (int i = 0; i < samples.Length; i++)
-        {
-            float t = i / (float)SampleRate;
-            float saw = 2f * (t * 60f - MathF.Floor(t * 60f + 0.5f));
-            float flutter = 0.85f + 0.15f * MathF.Sin(MathHelper.TwoPi * 12f * t);
-            samples[i] = 0.25f * saw * flutter + 0.6f * noise[i];
-        }
-        return samples;
-    }
-
-    /// <summary>
-    /// Laser zap: a square-ish tone falling from 1800 Hz to 250 Hz in 0.25 s, decaying fast.
-    /// </summary>
-    private static float[] GenerateLaser()
-    {
-        var samples = Samples(0.25f);
-        float phase = 0f;
-        for (int i = 0; i < samples.Length; i++)
-        {
-            float p = i / (float)samples.Length;
-            float freq = MathHelper.Lerp(1800f, 250f, MathF.Sqrt(p));
-            phase += MathHelper.TwoPi * freq / SampleRate;
-            float tone = MathF.Tanh(3f * MathF.Sin(phase));
-            float env = MathF.Exp(-5f * p) * MathF.Min(1f, i / 50f);
-            samples[i] = 0.5f * tone * env;
-        }
-        return samples;
-    }
-
-    /// <summary>
-    /// Tense drone: a dissonant low cluster (beating tones) with a 0.5 Hz swell.
-    /// </summary>
-    private static float[] GenerateIntenseDrone()
-    {
-        var samples = Samples(4f);
-        for (int i = 0; i < samples.Length; i++)
-        {
-            float t = i / (float)SampleRate;
-            float swell = 0.7f + 0.3f * MathF.Sin(MathHelper.TwoPi * 0.5f * t);
-            float v = MathF.Sin(MathHelper.TwoPi * 73.25f * t)
-                    + MathF.Sin(MathHelper.TwoPi * 77.75f * t)
-                    + 0.6f * MathF.Sin(MathHelper.TwoPi * 146.5f * t)
-                    + 0.4f * MathF.Sin(MathHelper.TwoPi * 155.5f * t);
-            samples[i] = 0.18f * swell * v;
-        }
-        return samples;
-    }
-
-    /// <summary>
-    /// Black hole: very low 30 Hz rumble with deep noise, breathing once every 4 s.
-    /// </summary>
-    private static float[] GenerateBlackHoleRumble()
-    {
-        var samples = Samples(4f);
-        var noise = FilteredNoise(samples.Length, 0.01f, 3);
-        for (int i = 0; i < samples.Length; i++)
-        {
-            float t = i / (float)SampleRate;
-            float breath = 0.6f + 0.4f * MathF.Sin(MathHelper.TwoPi * 0.25f * t);
-            float v = MathF.Sin(MathHelper.TwoPi * 30f * t) + 0.5f * MathF.Sin(MathHelper.TwoPi * 45.25f * t);
-            samples[i] = breath * (0.35f * v + 0.8f * noise[i]);
-        }
-        return samples;
-    }
-
-    /// <summary>
-    /// Pulsar: sharp ticks four times a second, each a short decaying 900 Hz burst over a faint
-    /// 220 Hz tone.
-    /// </summary>
-    private static float[] GeneratePulsarPulses()
-    {
-        var samples = Samples(2f);
-        const float period = 0.25f;
-        for (int i = 0; i < samples.Length; i++)
-        {
-            float t = i / (float)SampleRate;
-            float sinceTick = t % period;
-            float tick = MathF.Exp(-sinceTick * 40f) * MathF.Sin(MathHelper.TwoPi * 900f * sinceTick);
-            samples[i] = 0.6f * tick + 0.08f * MathF.Sin(MathHelper.TwoPi * 220f * t);
-        }
-        return samples;
-    }
-
-    /// <summary>
-    /// White noise through a one-pole low-pass (smaller alpha = darker), normalised to about
-    /// -1..1. The filter runs over the buffer twice so the end flows into the start.
-    /// </summary>
-    private static float[] FilteredNoise(int length, float alpha, int seed)
-    {
-        var random = new Random(seed);
-        var white = new float[length];
-        for (int i = 0; i < length; i++)
-            white[i] = random.NextSingle() * 2f - 1f;
-
-        var result = new float[length];
-        float y = 0f, peak = 1e-6f;
-        for (int pass = 0; pass < 2; pass++)
-        {
-            for (int i = 0; i < length; i++)
-            {
-                y += alpha * (white[i] - y);
-                result[i] = y;
-                if (pass == 1)
-                    peak = Math.Max(peak, Math.Abs(y));
-            }
-        }
-        for (int i = 0; i < length; i++)
-            result[i] /= peak;
-        return result;
-    }
-
-    private static byte[] ToPcm16(float[] samples)
-    {
-        var pcm = new byte[samples.Length * 2];
-        for (int i = 0; i < samples.Length; i++)
-        {
-            short s = (short)(MathHelper.Clamp(samples[i], -1f, 1f) * short.MaxValue);
-            pcm[2 * i] = (byte)s;
-            pcm[2 * i + 1] = (byte)(s >> 8);
-        }
-        return pcm;
     }
 }
