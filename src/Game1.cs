@@ -591,11 +591,11 @@ public class Game1 : Game
 
         if (Core.InputManager.IsKeyPressed(Keys.Escape))
         {
-            // Escape quits from the main menu. Elsewhere the current state gets the first chance
-            // to handle it, and only if it declines does the game return to the main menu.
-            if (_stateManager.CurrentState is MainMenuState)
+            // The current state gets the first chance to handle Escape. If it declines, the main
+            // menu quits the game and every other state returns to the main menu.
+            if (_stateManager.CurrentState is MainMenuState menu)
             {
-                Exit();
+                if (!menu.HandleEscape()) Exit();
             }
             else if (!(_stateManager.CurrentState?.HandleEscape() ?? false))
             {
@@ -782,7 +782,7 @@ public class Game1 : Game
         // Lensing copies what has been drawn so far into _sceneCopy, clears the scene, and
         // raymarches the black hole using that copy as the background. This is why it runs right
         // after the background and before the bodies.
-        if (isBlackHole && _galaxy != null && _solarSystem != null && _solarSystem.Star != null && _blackHoleLensingEnabled && _sceneTarget != null && _sceneCopy != null && _galaxy.ActiveStar != null)
+        if (isBlackHole && _galaxy != null && _solarSystem != null && _solarSystem.Star != null && _blackHoleLensingEnabled && _postProcessEnabled && _postProcessEffect != null && _sceneTarget != null && _sceneCopy != null && _galaxy.ActiveStar != null)
         {
             GraphicsDevice.SetRenderTarget(_sceneCopy);
             GraphicsDevice.Viewport = new Viewport(0, 0, _sceneCopy.Width, _sceneCopy.Height);
@@ -833,7 +833,7 @@ public class Game1 : Game
                     _pulsarRenderer.DrawStarSurface(_solarSystem.Star, _galaxy.ActiveStar, _camera);
                     // The pulsar beam raymarches over a copy of the scene that already includes
                     // its surface and the bodies.
-                    if (_sceneTarget != null && _sceneCopy != null)
+                    if (_postProcessEnabled && _postProcessEffect != null && _sceneTarget != null && _sceneCopy != null)
                     {
                         GraphicsDevice.SetRenderTarget(_sceneCopy);
                         GraphicsDevice.Viewport = new Viewport(0, 0, _sceneCopy.Width, _sceneCopy.Height);

@@ -1,5 +1,6 @@
 using StarmadeRemake;
 using StarmadeRemake.GameStates;
+using StarmadeRemake.World;
 using Xunit;
 
 namespace Game.Tests;
@@ -45,6 +46,15 @@ public class StartTests
         Visit<GalaxyMapState>();
         Visit<SolarSystemMapState>();
         Visit<UniverseMapState>();
+
+        // Flight in a black-hole and a pulsar system, arrived at as a warp does; their frames draw
+        // extra passes and must still be presented.
+        foreach (var type in new[] { StarType.BlackHole, StarType.Pulsar })
+        {
+            game.Galaxy.WarpTo(game.Galaxy.Stars.First(s => s.Type == type));
+            Frames(game, 3);
+            Assert.Equal(type, game.Galaxy.ActiveStar?.Type);
+        }
 
         game.StateManager.SwitchTo<SettingsMenuState>();
         Frames(game, 3);

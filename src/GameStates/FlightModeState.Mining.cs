@@ -208,7 +208,7 @@ public partial class FlightModeState
         int cnt = 0;
         foreach (var b in bodies)
         {
-            if (b.BodyType != CelestialBodyType.None) cnt++;
+            if (b.BodyType != CelestialBodyType.Star) cnt++;
         }
         if (cnt == 0) return;
         // Clamps the selection when the list of selectable bodies has shrunk since the last frame.
@@ -219,13 +219,13 @@ public partial class FlightModeState
             _systemChartSelectionIndex = (_systemChartSelectionIndex + 1) % cnt;
         if (StarmadeRemake.Core.InputManager.IsKeyPressed(Keys.Enter))
         {
-            // Bodies of type None are skipped here exactly as in the count, so the selection index
-            // refers to the same ordering.
+            // Stars are skipped here exactly as in the count and the chart drawing, so the
+            // selection index refers to the same ordering.
             int seen = 0;
             CelestialBody? body = null;
             foreach (var b in bodies)
             {
-                if (b.BodyType == CelestialBodyType.None) continue;
+                if (b.BodyType == CelestialBodyType.Star) continue;
                 if (seen == _systemChartSelectionIndex) { body = b; break; }
                 seen++;
             }

@@ -861,9 +861,9 @@ namespace StarmadeRemake.GameStates
             // millions of km, then billions of km. For example, 2,500,000 is shown as "2,500.0
             // km".
             if (km < 1000) return $"{km:N0} m";
-            if (km < 1000000) return $"{km / 1000:N1} km";
-            if (km < 1000000000) return $"{km / 1000000:N2} million km";
-            return $"{km / 1000000000:N2} billion km";
+            if (km < 1000000000) return $"{km / 1000:N1} km";
+            if (km < 1000000000000) return $"{km / 1000000000:N2} million km";
+            return $"{km / 1000000000000:N2} billion km";
         }
 
         private void DrawControls()

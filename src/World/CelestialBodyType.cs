@@ -13,7 +13,6 @@ public enum CelestialBodyType
     GasGiant,
     IceGiant,
     DwarfPlanet,
-    None,
     TerrestrialPlanet,
     OceanPlanet
 }
