@@ -1,5 +1,9 @@
 using Microsoft.Xna.Framework;
+using StarmadeRemake.AI;
+using StarmadeRemake.Combat;
 using StarmadeRemake.Networking;
+using StarmadeRemake.Voxels;
+using StarmadeRemake.World;
 using Xunit;
 using static Game.Tests.NetworkTests;
 
@@ -45,5 +49,45 @@ public class FlightTests
         Assert.True(PumpUntil(() => hostSeenByClient.IsWarping, host, client));
         host.SendWarpComplete(300, Vector3.Zero);
         Assert.True(PumpUntil(() => !hostSeenByClient.IsWarping && hostSeenByClient.CurrentStarSeed == 300, host, client));
+    }
+
+    /// <summary>
+    /// AI ships as the spawner makes them attack inside the attack range, evade inside the evade
+    /// band or below 30 % health, and pursue farther out, turning their nose to the target. Each
+    /// ship is wrecked block by block so the next spawns; the type is random, so ten cover all.
+    /// </summary>
+    [Fact]
+    public void AIShipsAttackEvadeAndPursueByRangeAndHealth()
+    {
+        var spawner = new AISpawner(new ProjectileManager());
+        var target = new Ship();
+        // Above the ship, so pitch as well as yaw must turn it.
+        var dir = Vector3.Normalize(new Vector3(1, 1, 0));
+        for (int n = 0; n < 10; n++)
+        {
+            var ai = Assert.Single(spawner.Update(30f, Vector3.Zero));
+            ai.Target = target;
+            AIState StateAt(float metres)
+            {
+                target.Position = ai.Ship.Position + dir * WorldConstants.MetersToWorld(metres);
+                ai.Update(1f / 60f);
+                return ai.AI.CurrentState;
+            }
+            // Every type attacks from 1750 m or nearer and evades inside 200 m or nearer.
+            Assert.Equal(AIState.Attack, StateAt(1000f));
+            Assert.Equal(AIState.Evade, StateAt(100f));
+            for (int i = 0; i < 600; i++)
+                Assert.Equal(AIState.Pursue, StateAt(10000f));
+            Assert.True(Vector3.Dot(ai.Controller.GetForward(), dir) > 0.99f);
+
+            // One 10-damage hit per cell of the 7 x 5 x 8 box round every hull takes one block.
+            for (int i = 0; i < 280; i++)
+            {
+                Assert.Equal(ai.HealthPercent < 0.3f ? AIState.Evade : AIState.Pursue, StateAt(10000f));
+                var cell = new Vector3(i % 7 - 3, i / 7 % 5 - 2, i / 35 - 3) * ShipRenderer.RenderScale;
+                ai.TakeDamage(10f, ai.Ship.Position + Vector3.Transform(cell, ai.Ship.Rotation));
+            }
+            Assert.True(ai.IsDestroyed);
+        }
     }
 }

@@ -517,8 +517,8 @@ namespace StarmadeRemake.AI
 
             Vector3 turnVector = Vector3.Cross(currentForward, directionToTarget);
             float shipPitchError = Vector3.Dot(turnVector, currentUp);
-            // The cross product's parts along up and right give pitch and yaw error. Both are
-            // sines of the angle, so they stay within -1 to 1.
+            // The cross product's parts along up and right give the turn about each axis toward the
+            // target. Both are sines of the angle, so they stay within -1 to 1.
             float shipYawError = Vector3.Dot(turnVector, currentRight);
             
             float angularSpeed = 5f;
@@ -551,7 +551,8 @@ namespace StarmadeRemake.AI
                 rotationRate = angularSpeed * 0.5f;
             }
 
-            // The rotation vector is (yaw, pitch, roll). Roll is never commanded.
+            // The rotation vector is (pitch, yaw, roll) as ApplyRotation takes it, so shipYawError
+            // turns about the right axis and shipPitchError about up. Roll is never commanded.
             Vector3 rotation = new Vector3(
                 MathHelper.Clamp(shipYawError * rotationRate, -1f, 1f),
                 MathHelper.Clamp(shipPitchError * rotationRate, -1f, 1f),

@@ -322,7 +322,7 @@ public class SolarSystem
         // Transformation factors:
         // - Positions: WorldScale (1.0e-5)
         // - Orbital Radius: WorldScale * 50 * 9 (bodies) and * 50 * 5 (asteroids)
-        // - Body Radius/size and rings: WorldScale * 50 * 20
+        // - Body Radius/size and rings: WorldScale * 50 * 20; asteroid radius: WorldScale (metres)
 
         // Transform planetary bodies (star / planets / moons / stations)
         foreach (var body in system.Bodies)
@@ -345,7 +345,7 @@ public class SolarSystem
         foreach (var asteroid in system.Asteroids)
         {
             asteroid.Position = asteroid.Position * WorldScale;
-            asteroid.Radius *= (WorldScale * 50f * 20f);
+            asteroid.Radius *= WorldScale;
             
             asteroid.OrbitalRadius *= (WorldScale * 50f * 5f);
             asteroid.RingInnerRadius *= (WorldScale * 50f * 20f);
@@ -715,7 +715,7 @@ public class SolarSystem
                 Radius = asteroidRadius * 10f, // compressed visual (2m-10m becomes 20m-100m)
                 PrimaryColor = asteroidTint,
                 OrbitalRadius = radius,
-                OrbitalPeriod = 3600f + (radius * 0.01f), // slower orbits further out
+                OrbitalPeriod = 3600f + radius * 2f * 50f * 5f, // slower orbits further out, as planets
                 OrbitalAngle = angle,
                 Parent = system.Star,
                 RotationPeriod = 60f + (float)random.NextDouble() * 300f,
