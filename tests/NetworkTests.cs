@@ -16,11 +16,11 @@ public class NetworkTests
         return ((IPEndPoint)socket.Client.LocalEndPoint!).Port;
     }
 
-    /// <summary>Polls the managers until the condition holds or five seconds pass.</summary>
+    /// <summary>Polls the managers until the condition holds or ten seconds pass.</summary>
     internal static bool PumpUntil(Func<bool> condition, params NetworkManager[] managers)
     {
         var clock = Stopwatch.StartNew();
-        while (clock.Elapsed < TimeSpan.FromSeconds(5))
+        while (clock.Elapsed < TimeSpan.FromSeconds(10))
         {
             foreach (var manager in managers)
                 manager.Update(0.016f);
@@ -40,7 +40,9 @@ public class NetworkTests
         host.SetPlayerName("Host");
         client.SetPlayerName("Guest");
         var chat = new List<(int, string)>();
+        var clientChat = new List<(int, string)>();
         host.OnChatMessage += (id, text) => chat.Add((id, text));
+        client.OnChatMessage += (id, text) => clientChat.Add((id, text));
 
         Assert.True(host.StartHost(port, galaxySeed: 42));
         Assert.True(client.Connect("127.0.0.1", port));
@@ -51,7 +53,22 @@ public class NetworkTests
 
         client.SendChatMessage("hello");
         Assert.True(PumpUntil(() => chat.Count > 0, host, client));
-        Assert.Equal((client.LocalPlayerId, "hello"), chat[0]);
+        host.SendChatMessage("hi");
+        Assert.True(PumpUntil(() => clientChat.Contains((0, "hi")), host, client));
+        var expected = new List<(int, string)> { (client.LocalPlayerId, "hello"), (0, "hi") };
+        Assert.Equal(expected, chat);
+        Assert.Equal(expected, clientChat);
+    }
+
+    [Fact]
+    public void JoinWithNoHostRaisesConnectionFailed()
+    {
+        using var client = new NetworkManager();
+        string? reason = null;
+        client.OnConnectionFailed += r => reason = r;
+
+        Assert.True(client.Connect("127.0.0.1", FreeUdpPort()));
+        Assert.True(PumpUntil(() => reason != null, client));
     }
 
     [Fact]

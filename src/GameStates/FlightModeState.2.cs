@@ -160,7 +160,6 @@ public partial class FlightModeState : IGameState
                     if (!string.IsNullOrWhiteSpace(_chatInput))
                     {
                         _game.NetworkManager?.SendChatMessage(_chatInput);
-                        AddChatMessage(_game.NetworkManager?.LocalPlayerName ?? "You", _chatInput);
                     }
                     _chatInput = "";
                     _chatInputActive = false;

@@ -421,12 +421,12 @@ namespace StarmadeRemake.Networking
             if (IsHost)
             {
                 BroadcastPacket(packet, DeliveryMethod.ReliableOrdered);
-                OnChatMessage?.Invoke(_localPlayerId, message);
             }
             else if (IsClient)
             {
                 SendToHost(packet, DeliveryMethod.ReliableOrdered);
             }
+            OnChatMessage?.Invoke(_localPlayerId, message);
         }
 
         /// <summary>
@@ -603,6 +603,8 @@ namespace StarmadeRemake.Networking
                     _role = NetworkRole.None;
                     _players.Clear();
                     OnDisconnected?.Invoke();
+                    if (disconnectInfo.Reason == DisconnectReason.ConnectionFailed)
+                        OnConnectionFailed?.Invoke("no answer from host");
                 }
             }
         }
