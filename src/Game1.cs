@@ -94,6 +94,7 @@ public class Game1 : Game
         
         _universe = Universe.Generate(seed: 42, galaxyCount: 75);
         _universe.Initialize();
+        Core.WorldOrigin.Reset();
         
         _galaxy = _universe.CurrentGalaxy;
         if (_galaxy == null) return;
@@ -1566,6 +1567,8 @@ public class Game1 : Game
                     if (activeStar != null)
                     {
                         _galaxy.WarpTo(activeStar);
+                        // The rebuilt system and the saved ship position are system coordinates.
+                        Core.WorldOrigin.Reset();
                     }
                 }
             }
@@ -1624,6 +1627,8 @@ public class Game1 : Game
                     if (activeStar != null)
                     {
                         _galaxy.WarpTo(activeStar);
+                        // The rebuilt system and the saved ship position are system coordinates.
+                        Core.WorldOrigin.Reset();
                     }
                 }
             }

@@ -1,4 +1,5 @@
 using Microsoft.Xna.Framework;
+using StarmadeRemake.Combat;
 using StarmadeRemake.Core;
 using StarmadeRemake.Voxels;
 using StarmadeRemake.World;
@@ -83,6 +84,56 @@ public class ShipTests
         // The loaded chunks count their blocks, so tidying up keeps the whole ship.
         target.RemoveEmptyChunks();
         Assert.Equal(ship.GetTotalBlockCount(), target.GetTotalBlockCount());
+    }
+
+    /// <summary>
+    /// What crosses a recentre: a ship saved after the floating origin has moved loads back at the
+    /// same system position, once the load resets the origin as Game1 does after rebuilding the
+    /// system.
+    /// </summary>
+    [Fact]
+    public void ShipSavedAfterARecentreLoadsBackAtTheSameSystemPosition()
+    {
+        var systemPosition = new DVector3(5300.25, -12.5, 800.75);
+        var ship = new Ship();
+        try
+        {
+            WorldOrigin.Recenter(new DVector3(5300, 0, 800));
+            ship.WorldPosition = WorldOrigin.WorldToLocal(systemPosition);
+            var saveData = SaveManager.CreateSaveData(ship, Vector3.Zero, null, new Inventory(), "QuickSave_far");
+
+            WorldOrigin.Reset();
+            var loaded = new Ship();
+            SaveManager.ApplyToShip(saveData, loaded);
+            Assert.Equal(systemPosition.ToVector3(), loaded.Position);
+        }
+        finally
+        {
+            WorldOrigin.Reset();
+        }
+    }
+
+    /// <summary>
+    /// A turret's aim follows a target a few hundred metres away, sideways and up or down.
+    /// </summary>
+    [Fact]
+    public void TurretAimFollowsATargetAFewHundredMetresAway()
+    {
+        var ship = new Ship();
+        ship.SetBlockAt(new Point3(0, 0, 0), Block.Create(BlockDatabase.LASER_ID));
+        ship.InitializeTurrets(new ProjectileManager());
+        var turret = Assert.Single(ship.TurretController!.Turrets);
+        var target = new Ship();
+        ship.TurretController.PotentialTargets.Add(target);
+
+        foreach (var (yaw, pitch) in new[] { (0.5f, 0.3f), (-1f, -0.1f) })
+        {
+            var direction = new Vector3(MathF.Cos(pitch) * MathF.Sin(yaw), MathF.Sin(pitch), MathF.Cos(pitch) * MathF.Cos(yaw));
+            target.Position = direction * WorldConstants.MetersToWorld(300f);
+            ship.TurretController.Update(0.016f);
+            Assert.InRange(turret.TargetYaw, yaw - 0.01f, yaw + 0.01f);
+            Assert.InRange(turret.TargetPitch, pitch - 0.01f, pitch + 0.01f);
+        }
     }
 
     [Fact]

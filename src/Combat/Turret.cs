@@ -364,8 +364,9 @@ public class Turret
         // Direction from turret to target (world space)
         var worldDir = targetWorldPos - turretWorldPos;
         
-        // Targets within about 0.03 units of the block centre leave the previous aim unchanged.
-        if (worldDir.LengthSquared() < 0.001f)
+        // Targets within about 1e-6 units (10 cm) of the block centre leave the previous aim
+        // unchanged.
+        if (worldDir.LengthSquared() < 1e-12f)
             return;
 
         worldDir.Normalize();

@@ -327,8 +327,8 @@ public class TurretController
         var direction = targetPosition - turretWorldPos;
         float distance = direction.Length();
 
-        // Speeds under 0.1 (squared 0.01) and targets nearer than 10 units are aimed at directly.
-        if (targetVelocity.LengthSquared() < 0.01f || distance < 10f)
+        // Speeds under 0.1 m/s and targets nearer than 10 m are aimed at directly.
+        if (targetVelocity.Length() < WorldConstants.MetersToWorld(0.1f) || distance < WorldConstants.MetersToWorld(10f))
             return targetPosition; // No lead needed for stationary or close targets
 
         // Estimate time to impact based on projectile speed

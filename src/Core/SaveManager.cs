@@ -107,7 +107,7 @@ public static class SaveManager
         {
             SaveName = saveName,
             SaveTime = DateTime.UtcNow,
-            ShipPosition = new Vector3SaveData(ship.Position),
+            ShipPosition = new Vector3SaveData(WorldOrigin.LocalToWorld(ship.WorldPosition).ToVector3()),
             ShipRotation = new QuaternionSaveData(ship.Rotation),
             GalaxyPosition = new Vector3SaveData(galaxyPosition)
         };

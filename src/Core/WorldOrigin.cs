@@ -9,10 +9,10 @@ namespace StarmadeRemake.Core;
 public static class WorldOrigin
 {
     /// <summary>
-    /// Distance threshold beyond which world origin shifting occurs (10km).
+    /// Distance threshold beyond which world origin shifting occurs (10km, 0.1 world units).
     /// At this distance we have millimeter precision with floats, which is sufficient for rendering.
     /// </summary>
-    public const double RecenterThreshold = 10000.0;
+    public const double RecenterThreshold = 0.1;
 
     /// <summary>
     /// Current accumulated world origin offset.
@@ -37,7 +37,7 @@ public static class WorldOrigin
     public static bool CheckAndRecenter(DVector3 focalPoint)
     {
         // Only the distance from the current local origin is tested, so the shift happens once the
-        // focal point passes 10,000 units in any direction.
+        // focal point passes 0.1 units (10 km) in any direction.
         if (focalPoint.Length() > RecenterThreshold)
         {
             Recenter(focalPoint);

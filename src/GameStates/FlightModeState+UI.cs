@@ -84,9 +84,11 @@ public partial class FlightModeState
 
         _speedLabel.Value = speedMeters;
         
-        _positionXLabel.Text = $"X: {_playerShip.Position.X:F0}";
-        _positionYLabel.Text = $"Y: {_playerShip.Position.Y:F0}";
-        _positionZLabel.Text = $"Z: {_playerShip.Position.Z:F0}";
+        // Shown in system coordinates, where the star sits at the centre.
+        var systemPosition = WorldOrigin.LocalToWorld(_playerShip.WorldPosition);
+        _positionXLabel.Text = $"X: {systemPosition.X:F0}";
+        _positionYLabel.Text = $"Y: {systemPosition.Y:F0}";
+        _positionZLabel.Text = $"Z: {systemPosition.Z:F0}";
 
         float maxAccel = stats.ThrustForward;
         float currentAccel = _shipController.Velocity.Length() * stats.Mass;

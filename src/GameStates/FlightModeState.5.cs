@@ -92,6 +92,7 @@ public partial class FlightModeState : IGameState
             
             // Shift camera
             _camera.WorldPosition -= shift;
+            _smoothedCameraPosition -= shift;
             
             // Shift remote ships
             foreach (var remote in _remoteShips.Values)
@@ -103,6 +104,14 @@ public partial class FlightModeState : IGameState
             foreach (var aiShip in _aiShips)
             {
                 aiShip.Ship.WorldPosition -= shift;
+                aiShip.AI.PatrolTarget -= shift.ToVector3();
+            }
+            
+            // Shift live bolts
+            foreach (var bolt in _projectileManager.Projectiles)
+            {
+                bolt.Position -= shift.ToVector3();
+                bolt.PreviousPosition -= shift.ToVector3();
             }
             
             // Shift planets (they're far from origin)
@@ -116,6 +125,11 @@ public partial class FlightModeState : IGameState
                 foreach (var asteroid in _game.SolarSystem.Asteroids)
                 {
                     asteroid.WorldPosition -= shift;
+                }
+                
+                foreach (var wormhole in _game.SolarSystem.Wormholes)
+                {
+                    wormhole.WorldPosition -= shift;
                 }
             }
         }
@@ -322,11 +336,12 @@ public partial class FlightModeState : IGameState
         DrawGlitchedText("POSITION", new Vector2(textX, lineY), HudDim, 208);
         lineY += 14;
         
-        DrawGlitchedText($"X: {_playerShip.Position.X:F0}", new Vector2(textX, lineY), Color.White * 0.9f, 209);
+        var systemPosition = WorldOrigin.LocalToWorld(_playerShip.WorldPosition);
+        DrawGlitchedText($"X: {systemPosition.X:F0}", new Vector2(textX, lineY), Color.White * 0.9f, 209);
         lineY += 12;
-        DrawGlitchedText($"Y: {_playerShip.Position.Y:F0}", new Vector2(textX, lineY), Color.White * 0.9f, 210);
+        DrawGlitchedText($"Y: {systemPosition.Y:F0}", new Vector2(textX, lineY), Color.White * 0.9f, 210);
         lineY += 12;
-        DrawGlitchedText($"Z: {_playerShip.Position.Z:F0}", new Vector2(textX, lineY), Color.White * 0.9f, 211);
+        DrawGlitchedText($"Z: {systemPosition.Z:F0}", new Vector2(textX, lineY), Color.White * 0.9f, 211);
         lineY += 18;
         
         // Thrust bar
@@ -710,8 +725,9 @@ public partial class FlightModeState : IGameState
         // direction, because normalizing a near-zero velocity is not possible.
         Vector3 direction = speed > 0.001f ? Vector3.Normalize(currentVelocity) : _camera.Forward;
         
-        // Load destination system
+        // Load destination system, built at system coordinates
         galaxy.LoadSolarSystem(destinationStar);
+        WorldOrigin.Reset();
         var newSystem = galaxy.ActiveSystem;
         
         // If the loaded system has no wormholes, the method returns early. In that case the ship

@@ -19,7 +19,8 @@ public partial class FlightModeState
         if (_shipController.IsWarping) flags |= 1;
         // A seed of 0 is sent when no star is active.
         int sysSeed = _game.Galaxy?.ActiveStar?.Seed ?? 0;
-        nm.SendPlayerState(_playerShip.Position, _playerShip.Rotation, _shipController.Velocity, flags, sysSeed);
+        // The system position is sent, as each player's origin moves at its own times.
+        nm.SendPlayerState(WorldOrigin.LocalToWorld(_playerShip.WorldPosition).ToVector3(), _playerShip.Rotation, _shipController.Velocity, flags, sysSeed);
     }
 
     private void UpdateInventoryCapacity()
@@ -241,6 +242,13 @@ public partial class FlightModeState
     {
         if (_game.Universe == null) return;
         var universe = _game.Universe;
+        // On arrival the new galaxy's system is built at system coordinates, so the ship keeps
+        // its system position there and the origin offset is dropped.
+        if (_isHyperwarping && !universe.IsHyperwarping)
+        {
+            _playerShip.WorldPosition = WorldOrigin.LocalToWorld(_playerShip.WorldPosition);
+            WorldOrigin.Reset();
+        }
         _isHyperwarping = universe.IsHyperwarping;
         _hyperwarpProgress = universe.HyperwarpProgress;
         // Delete works at any time, even during charging. The engaged warp is then cancelled by
@@ -399,8 +407,10 @@ public partial class FlightModeState
         _game.NetworkManager?.SendWarpInitiate(_game.Galaxy.WarpTarget!.Seed, _game.Galaxy.WarpTarget.GalaxyPosition);
         _shipController.ClearReferenceBody();
         // The current system is unloaded and the ship is moved to the origin before travel, so a
-        // stale reference body or old local position cannot carry into deep space.
+        // stale reference body or old local position cannot carry into deep space. The origin
+        // offset goes too, as the arrival system is built at system coordinates.
         _game.Galaxy.UnloadSolarSystem();
+        WorldOrigin.Reset();
         _playerShip.WorldPosition = Core.DVector3.Zero;
         _playerShip.Position = Vector3.Zero;
         _shipController.Velocity = Vector3.Zero;
@@ -561,7 +571,7 @@ public partial class FlightModeState
         _game.Galaxy.WarpTarget = null;
         // Every warp ends here, arrived or cancelled, so other players stop showing us as warping.
         // After a cancel there is no active star and the seed is 0, as in SendLocalPlayerState.
-        _game.NetworkManager?.SendWarpComplete(_game.Galaxy.ActiveStar?.Seed ?? 0, _playerShip.Position);
+        _game.NetworkManager?.SendWarpComplete(_game.Galaxy.ActiveStar?.Seed ?? 0, WorldOrigin.LocalToWorld(_playerShip.WorldPosition).ToVector3());
         _shipController.Velocity = Vector3.Zero;
         _shipController.ClearReferenceBody();
     }

@@ -84,7 +84,7 @@ namespace StarmadeRemake.GameStates
             _font = new BitmapFont(_graphicsDevice, 6, 10);
 
             // Center on current system
-            _mapCenter = Vector2.Zero;
+            _mapCenter = StarMapPosition;
 
             // Calculate initial zoom to fit system
             _mapZoom = 0.3f;
@@ -107,6 +107,13 @@ namespace StarmadeRemake.GameStates
             _pixelTexture?.Dispose();
             _font?.Dispose();
         }
+
+        /// <summary>
+        /// The star's place on the map; the world origin moves with the player, not the star.
+        /// </summary>
+        private Vector2 StarMapPosition => _game.SolarSystem?.Star is { } star
+            ? new Vector2(star.Position.X, star.Position.Z)
+            : Vector2.Zero;
 
         private void RefreshBodyList()
         {
@@ -210,7 +217,7 @@ namespace StarmadeRemake.GameStates
             // Center on star
             if (InputManager.IsKeyPressed(Keys.H))
             {
-                _mapCenter = Vector2.Zero;
+                _mapCenter = StarMapPosition;
                 _selectedBody = _game.SolarSystem?.Star;
             }
 
@@ -462,9 +469,8 @@ namespace StarmadeRemake.GameStates
             }
 
             // Draw center cross
-            var origin = WorldToScreen(Vector2.Zero);
-            // The cross marks the world origin, where the view is centered by H and on entering
-            // the map.
+            var origin = WorldToScreen(StarMapPosition);
+            // The cross marks the star, where the view is centered by H and on entering the map.
             if (IsOnScreen(origin))
             {
                 DrawLine(origin - new Vector2(20, 0), origin + new Vector2(20, 0), new Color(80, 60, 40), 1);
@@ -580,7 +586,9 @@ namespace StarmadeRemake.GameStates
                 if (player.IsLocal) continue;
                 if (!player.IsInSameSystem(currentSystemSeed)) continue;
 
-                Vector2 screenPos = WorldToScreen(new Vector2(player.Position.X, player.Position.Z));
+                // Players send system positions; the map draws local ones.
+                var localPos = WorldOrigin.WorldToLocal(new DVector3(player.Position)).ToVector3();
+                Vector2 screenPos = WorldToScreen(new Vector2(localPos.X, localPos.Z));
                 // The 50 px margin lets markers near the edge still be drawn partly.
                 if (!IsOnScreen(screenPos, 50f)) continue;
 

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using Microsoft.Xna.Framework;
+using StarmadeRemake.Core;
 using StarmadeRemake.Voxels;
 
 namespace StarmadeRemake.Networking;
@@ -139,8 +140,9 @@ public class RemoteShip
         // Interpolate rotation
         DisplayRotation = Quaternion.Slerp(PreviousRotation, TargetRotation, t);
         
-        // Update ship transform
-        Ship.Position = DisplayPosition;
+        // Update ship transform; the network carries system positions, turned local here so the
+        // ship follows this player's recentres.
+        Ship.WorldPosition = WorldOrigin.WorldToLocal(new DVector3(DisplayPosition));
         // Writes the smoothed pose into the voxel ship so rendering uses it directly.
         Ship.Rotation = DisplayRotation;
     }
