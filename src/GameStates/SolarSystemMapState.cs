@@ -424,12 +424,13 @@ namespace StarmadeRemake.GameStates
             // Calculate visible grid range
             float viewWidth = screenWidth / (_mapZoom * BaseScale);
             float viewHeight = screenHeight / (_mapZoom * BaseScale);
-            // Snapping outward to a multiple of the spacing keeps grid lines fixed in world space
-            // while panning.
-            float gridMinX = MathF.Floor((_mapCenter.X - viewWidth / 2) / gridSpacing) * gridSpacing;
-            float gridMaxX = MathF.Ceiling((_mapCenter.X + viewWidth / 2) / gridSpacing) * gridSpacing;
-            float gridMinY = MathF.Floor((_mapCenter.Y - viewHeight / 2) / gridSpacing) * gridSpacing;
-            float gridMaxY = MathF.Ceiling((_mapCenter.Y + viewHeight / 2) / gridSpacing) * gridSpacing;
+            // Snapping outward to a multiple of the spacing from the star keeps grid lines fixed in
+            // world space while panning.
+            Vector2 star = StarMapPosition;
+            float gridMinX = star.X + MathF.Floor((_mapCenter.X - star.X - viewWidth / 2) / gridSpacing) * gridSpacing;
+            float gridMaxX = star.X + MathF.Ceiling((_mapCenter.X - star.X + viewWidth / 2) / gridSpacing) * gridSpacing;
+            float gridMinY = star.Y + MathF.Floor((_mapCenter.Y - star.Y - viewHeight / 2) / gridSpacing) * gridSpacing;
+            float gridMaxY = star.Y + MathF.Ceiling((_mapCenter.Y - star.Y + viewHeight / 2) / gridSpacing) * gridSpacing;
 
             // Limit line count, never spacing lines closer than the grid spacing
             float actualGridSpacingX = (gridMaxX - gridMinX) / 50; // Target ~50 lines
