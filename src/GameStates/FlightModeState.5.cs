@@ -114,20 +114,22 @@ public partial class FlightModeState : IGameState
                 bolt.PreviousPosition -= shift.ToVector3();
             }
             
-            // Shift planets (they're far from origin)
-            if (_game.SolarSystem != null)
+            // Shift planets (they're far from origin), of the galaxy's active system: one loaded
+            // this frame, as by a wormhole, reaches _game.SolarSystem only on the next
+            var system = _game.Galaxy?.ActiveSystem;
+            if (system != null)
             {
-                foreach (var planet in _game.SolarSystem.Bodies)
+                foreach (var planet in system.Bodies)
                 {
                     planet.WorldPosition -= shift;
                 }
                 
-                foreach (var asteroid in _game.SolarSystem.Asteroids)
+                foreach (var asteroid in system.Asteroids)
                 {
                     asteroid.WorldPosition -= shift;
                 }
                 
-                foreach (var wormhole in _game.SolarSystem.Wormholes)
+                foreach (var wormhole in system.Wormholes)
                 {
                     wormhole.WorldPosition -= shift;
                 }
