@@ -276,6 +276,8 @@ public partial class FlightModeState
                         _hyperwarpTime = 0;
                         _shipController.Velocity = Vector3.Zero;
                         _shipController.AngularVelocity = Vector3.Zero;
+                        // The system is unloaded, so its body no longer carries the ship.
+                        _shipController.ClearReferenceBody();
                     }
                 }
             }
