@@ -90,4 +90,25 @@ public class FlightTests
             Assert.True(ai.IsDestroyed);
         }
     }
+
+    /// <summary>
+    /// Bolts fired at an AI ship from all sides take its blocks until it is wrecked.
+    /// </summary>
+    [Fact]
+    public void BoltsAtAnAIShipWreckIt()
+    {
+        var bolts = new ProjectileManager();
+        var ai = Assert.Single(new AISpawner(bolts).Update(30f, Vector3.Zero));
+        bolts.TargetShips.Add(ai.Ship);
+        bolts.ShipToAIShip[ai.Ship] = ai;
+        var random = new Random(1);
+        for (int i = 0; i < 150 && !ai.IsDestroyed; i++)
+        {
+            var dir = Vector3.Normalize(new Vector3(random.NextSingle(), random.NextSingle(), random.NextSingle()) - new Vector3(0.5f));
+            bolts.Spawn(ai.Ship.Position - dir * WorldConstants.MetersToWorld(300f), dir, WorldConstants.MetersToWorld(1000f), 25f, WorldConstants.MetersToWorld(2000f), Color.Red);
+            for (int k = 0; k < 30; k++)
+                bolts.Update(1f / 60f);
+        }
+        Assert.True(ai.IsDestroyed);
+    }
 }

@@ -128,9 +128,10 @@ public class ProjectileManager
                 // Apply damage
                 if (ShipToAIShip.TryGetValue(ship, out var aiShip))
                 {
-                    // AI ships handle damage through their own TakeDamage at the hit point; only
-                    // ships without an AI entry lose a block directly here.
-                    aiShip.TakeDamage(projectile.Damage, hitPoint);
+                    // AI ships handle damage through their own TakeDamage, centred on the block hit
+                    // (the sample point can lie a block outside the hull); only ships without an AI
+                    // entry lose a block directly here.
+                    aiShip.TakeDamage(projectile.Damage, Vector3.Transform(hitBlock.ToVector3(), ship.WorldMatrix));
                 }
                 else
                 {
