@@ -1545,6 +1545,8 @@ public class Game1 : Game
             }
             
             SaveManager.ApplyToShip(saveData, _playerShip);
+            // The saved position is not beside the body the ship was tied to before the load.
+            _shipController.ClearReferenceBody();
             
             if (saveData.ShipVelocity != null)
             {
@@ -1612,6 +1614,8 @@ public class Game1 : Game
                 InitializeGameWorld();
 
             SaveManager.ApplyToShip(saveData, _playerShip);
+            // The saved position is not beside the body the ship was tied to before the load.
+            _shipController.ClearReferenceBody();
 
             if (saveData.ShipVelocity != null)
             {

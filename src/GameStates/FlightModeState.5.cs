@@ -773,6 +773,7 @@ public partial class FlightModeState : IGameState
         
         // Clear cached references
         _nearestMeshPlanet = null;
+        _shipController.ClearReferenceBody();
         _nearestWormhole = null;
     }
 
