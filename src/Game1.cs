@@ -601,6 +601,8 @@ public class Game1 : Game
             else if (!(_stateManager.CurrentState?.HandleEscape() ?? false))
             {
                 _stateManager.SwitchToImmediate<MainMenuState>();
+                // Leaving play for the menu leaves the multiplayer session too.
+                if (_networkManager.IsMultiplayer) _networkManager.Disconnect();
             }
         }
 

@@ -106,6 +106,10 @@ public partial class FlightModeState : IGameState
     private void OnNetworkDisconnected()
     {
         AddChatMessage("System", "Disconnected from server.");
+        // The session is over, so no other player's ship is left drawn.
+        foreach (var remoteShip in _remoteShips.Values)
+            remoteShip.Dispose();
+        _remoteShips.Clear();
     }
 
     private void OnHostMigrated(int newHostId)
