@@ -53,8 +53,9 @@ public class FlightTests
 
     /// <summary>
     /// AI ships as the spawner makes them attack inside the attack range, evade inside the evade
-    /// band or below 30 % health, and pursue farther out, turning their nose to the target. Each
-    /// ship is wrecked block by block so the next spawns; the type is random, so ten cover all.
+    /// band or below 30 % health, and pursue farther out, turning their nose to the target in both
+    /// pursuit and attack. Each ship is wrecked block by block so the next spawns; the type is
+    /// random, so ten cover all.
     /// </summary>
     [Fact]
     public void AIShipsAttackEvadeAndPursueByRangeAndHealth()
@@ -78,6 +79,11 @@ public class FlightTests
             Assert.Equal(AIState.Evade, StateAt(100f));
             for (int i = 0; i < 600; i++)
                 Assert.Equal(AIState.Pursue, StateAt(10000f));
+            Assert.True(Vector3.Dot(ai.Controller.GetForward(), dir) > 0.99f);
+            // In Attack, well inside 3 km, the nose turns too: to a target 1 km off the other way.
+            dir.X = -dir.X;
+            for (int i = 0; i < 600; i++)
+                Assert.Equal(AIState.Attack, StateAt(1000f));
             Assert.True(Vector3.Dot(ai.Controller.GetForward(), dir) > 0.99f);
 
             // One 10-damage hit per cell of the 7 x 5 x 8 box round every hull takes one block.

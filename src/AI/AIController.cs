@@ -274,7 +274,7 @@ namespace StarmadeRemake.AI
             if (needsSlowDown || closingSpeed > WorldConstants.MetersToWorld(1500f))
             {
                 Vector3 currentVelocity = controller.Velocity;
-                if (currentVelocity.LengthSquared() > 0.001f)
+                if (currentVelocity.LengthSquared() > 1e-12f)
                 {
                     currentVelocity.Normalize();
                     // Velocity is cut straight toward zero along its own direction. This adds to
@@ -327,7 +327,7 @@ namespace StarmadeRemake.AI
             {
                 thrustNormalized = -1f;
                 Vector3 velocity = controller.Velocity;
-                if (velocity.LengthSquared() > 0.001f)
+                if (velocity.LengthSquared() > 1e-12f)
                 {
                     velocity.Normalize();
                     controller.Velocity -= velocity * (controller.Velocity.Length() * 0.5f) * deltaTime;
@@ -358,7 +358,7 @@ namespace StarmadeRemake.AI
             if (closingSpeed > WorldConstants.MetersToWorld(2000f))
             {
                 Vector3 currentVelocity = controller.Velocity;
-                if (currentVelocity.LengthSquared() > 0.001f)
+                if (currentVelocity.LengthSquared() > 1e-12f)
                 {
                     currentVelocity.Normalize();
                     float brakeRate = System.MathF.Min(closingSpeed * 0.4f, controller.Velocity.Length() * 0.3f);
@@ -435,7 +435,7 @@ namespace StarmadeRemake.AI
             if (target != null)
             {
                 Vector3 awayFromTarget = _aiShip.Ship.Position - target.Position;
-                if (awayFromTarget.LengthSquared() > 0.001f)
+                if (awayFromTarget.LengthSquared() > 1e-12f)
                 {
                     awayFromTarget.Normalize();
                     // The heading is 70% directly away from the target and 30% the random heading.
@@ -468,7 +468,7 @@ namespace StarmadeRemake.AI
             else
             {
                 Vector3 directionToTarget = targetPosition - _aiShip.Ship.Position;
-                if (directionToTarget.LengthSquared() > 0.001f)
+                if (directionToTarget.LengthSquared() > 1e-12f)
                 {
                     directionToTarget.Normalize();
                     Vector3 shipForward = _aiShip.Controller.GetForward();
@@ -506,7 +506,7 @@ namespace StarmadeRemake.AI
             ShipController controller = _aiShip.Controller;
             
             Vector3 directionToTarget = targetPosition - _aiShip.Ship.Position;
-            if (directionToTarget.LengthSquared() < 0.001f)
+            if (directionToTarget.LengthSquared() < 1e-12f)
                 return;
             
             directionToTarget.Normalize();

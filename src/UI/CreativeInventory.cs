@@ -802,7 +802,7 @@ namespace StarmadeRemake.UI
             if (_font == null) return;
 
             var stats = new List<(string Label, string Value)>();
-            stats.Add(("Mass", $"{block.Mass:F1} t"));
+            stats.Add(("Mass", $"{block.Mass:F1} kg"));
             stats.Add(("HP", $"{block.MaxHealth}"));
             if (block.PowerGeneration > 0) stats.Add(("Power Gen", $"+{block.PowerGeneration}"));
             if (block.PowerStorage > 0) stats.Add(("Power Cap", $"{block.PowerStorage}"));
@@ -837,7 +837,7 @@ namespace StarmadeRemake.UI
             {
                 block.Name,
                 "Category: " + GetBlockCategory(block),
-                $"Mass: {block.Mass:F1}t  HP: {block.MaxHealth}"
+                $"Mass: {block.Mass:F1} kg  HP: {block.MaxHealth}"
             };
 
             if (block.PowerGeneration > 0) lines.Add($"Power Generation: +{block.PowerGeneration}");
