@@ -1547,8 +1547,6 @@ public class Game1 : Game
             }
             
             SaveManager.ApplyToShip(saveData, _playerShip);
-            // The saved position is not beside the body the ship was tied to before the load.
-            _shipController.ClearReferenceBody();
             
             if (saveData.ShipVelocity != null)
             {
@@ -1616,8 +1614,6 @@ public class Game1 : Game
                 InitializeGameWorld();
 
             SaveManager.ApplyToShip(saveData, _playerShip);
-            // The saved position is not beside the body the ship was tied to before the load.
-            _shipController.ClearReferenceBody();
 
             if (saveData.ShipVelocity != null)
             {

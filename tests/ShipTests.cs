@@ -89,7 +89,7 @@ public class ShipTests
     /// <summary>
     /// What crosses a recentre: a ship saved after the floating origin has moved loads back at the
     /// same system position, once the load resets the origin as Game1 does after rebuilding the
-    /// system.
+    /// system, even when the ship was tied to a planet before the load.
     /// </summary>
     [Fact]
     public void ShipSavedAfterARecentreLoadsBackAtTheSameSystemPosition()
@@ -103,8 +103,12 @@ public class ShipTests
             var saveData = SaveManager.CreateSaveData(ship, Vector3.Zero, null, new Inventory(), "QuickSave_far");
 
             WorldOrigin.Reset();
+            // Tied to a planet by earlier play, as after New Game; the next frame's controller
+            // update must not carry it back beside that planet.
             var loaded = new Ship();
+            loaded.SetReferenceBody(new CelestialBody { WorldPosition = new DVector3(100, 0, 0) });
             SaveManager.ApplyToShip(saveData, loaded);
+            new ShipController(loaded).Update(1f / 60f);
             Assert.Equal(systemPosition.ToVector3(), loaded.Position);
         }
         finally

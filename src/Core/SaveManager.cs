@@ -266,6 +266,8 @@ public static class SaveManager
         // Load position and rotation
         ship.Position = saveData.ShipPosition.ToVector3();
         ship.Rotation = saveData.ShipRotation.ToQuaternion();
+        // The saved position is not beside the body the ship was tied to before the load.
+        ship.ClearReferenceBody();
     }
 
     /// <summary>
