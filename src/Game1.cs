@@ -1563,9 +1563,9 @@ public class Game1 : Game
                 _galaxy.PlayerGalaxyPosition = saveData.GalaxyPosition.ToVector3();
                 if (saveData.ActiveStarSeed != 0)
                 {
-                    // The star is looked up by its saved name. An ActiveStarSeed of 0 means no
-                    // active star was saved.
-                    var activeStar = _galaxy.GetStarByName(saveData.ActiveStarName);
+                    // The star is looked up by its saved seed, since star names repeat. An
+                    // ActiveStarSeed of 0 means no active star was saved.
+                    var activeStar = _galaxy.GetStarBySeed(saveData.ActiveStarSeed);
                     if (activeStar != null)
                     {
                         _galaxy.WarpTo(activeStar);
@@ -1625,7 +1625,7 @@ public class Game1 : Game
                 _galaxy.PlayerGalaxyPosition = saveData.GalaxyPosition.ToVector3();
                 if (saveData.ActiveStarSeed != 0)
                 {
-                    var activeStar = _galaxy.GetStarByName(saveData.ActiveStarName);
+                    var activeStar = _galaxy.GetStarBySeed(saveData.ActiveStarSeed);
                     if (activeStar != null)
                     {
                         _galaxy.WarpTo(activeStar);

@@ -1,4 +1,5 @@
 using StarmadeRemake;
+using StarmadeRemake.Core;
 using StarmadeRemake.GameStates;
 using StarmadeRemake.World;
 using Xunit;
@@ -55,6 +56,15 @@ public class StartTests
             Frames(game, 3);
             Assert.Equal(type, game.Galaxy.ActiveStar?.Type);
         }
+
+        // CONTINUE's load finds the saved star itself, not the first star of the same name.
+        var second = game.Galaxy.Stars.GroupBy(s => s.Name).First(g => g.Count() > 1).ElementAt(1);
+        game.Galaxy.WarpTo(second);
+        var save = SaveManager.CreateSaveData(game.PlayerShip, game.Galaxy.PlayerGalaxyPosition, second, new Inventory(), "SameName");
+        Assert.True(SaveManager.Save(save));
+        game.Galaxy.WarpTo(game.Galaxy.Stars[0]);
+        Assert.True(game.LoadGame(SaveManager.GetSavePath("SameName")));
+        Assert.Same(second, game.Galaxy.ActiveStar);
 
         game.StateManager.SwitchTo<SettingsMenuState>();
         Frames(game, 3);
