@@ -31,6 +31,12 @@ public class StartTests
         Frames(game, 5);
         Assert.IsType<FlightModeState>(game.StateManager.CurrentState);
         Assert.NotNull(game.PlayerShip);
+        // The system's own AI set, 2 to 6 ships, is there from the start, each just above a body
+        // other than the star; the player's turrets list each one as a target.
+        var targets = game.PlayerShip.TurretController!.PotentialTargets;
+        Assert.InRange(targets.Count, 2, 6);
+        Assert.All(targets, t => Assert.Contains(game.Galaxy.ActiveSystem.Bodies, b => b.BodyType != CelestialBodyType.Star
+            && b.GetDistanceToSurface(t.Position) < WorldConstants.MetersToWorld(10000)));
 
         void Visit<T>() where T : class, IGameState
         {

@@ -1020,8 +1020,8 @@ public partial class FlightModeState : IGameState
     }
 
     /// <summary>
-    /// Disposes and removes all current AI ships; the spawner is kept, created only if missing, and
-    /// fills the system again through its Update.
+    /// Disposes and removes all current AI ships, then adds the active system's own set from the
+    /// spawner, which is kept and created only if missing.
     /// </summary>
     private void SpawnAIShipsForSystem()
     {
@@ -1036,6 +1036,19 @@ public partial class FlightModeState : IGameState
         if (_aiSpawner == null)
         {
             _aiSpawner = new AISpawner(_projectileManager);
+        }
+
+        // The galaxy's active system, whose star gives the seed in Enter. A load switches it
+        // before Game1.SolarSystem follows on the next update.
+        var system = _game.Galaxy?.ActiveSystem;
+        if (system != null)
+        {
+            // A fresh system (New Game, a load) is placed only by Game1's next updates: the first
+            // moves the planets about the star, the second the moons about their planets. Two zero
+            // steps do that now, so no ship is placed around a body that has not moved yet.
+            system.Update(0f);
+            system.Update(0f);
+            _aiShips.AddRange(_aiSpawner.SpawnForSystem(system, _playerShip.Position));
         }
     }
 }
