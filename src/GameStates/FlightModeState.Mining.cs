@@ -11,6 +11,8 @@ namespace StarmadeRemake.GameStates;
 
 public partial class FlightModeState
 {
+    private float _miningYieldCarry;
+
     private void SendLocalPlayerState()
     {
         var nm = _game.NetworkManager;
@@ -64,10 +66,11 @@ public partial class FlightModeState
                 _isMining = true;
                 _miningTarget = target;
                 _miningBeamTime += dt;
-                // Rounding up means every mining frame takes at least 1 unit. At 5 power and 60
-                // fps, 5·(1/60) ≈ 0.083 becomes 1, so the real rate follows the frame rate rather
-                // than the power.
-                int minedAmount = (int)MathF.Ceiling(power * dt);
+                // Fractional yield carries over between frames, so the real rate follows the power
+                // rather than the frame rate.
+                _miningYieldCarry += power * dt;
+                int minedAmount = (int)_miningYieldCarry;
+                _miningYieldCarry -= minedAmount;
                 if (target.ResourceContent.HasValue && target.ResourceAmount > 0)
                 {
                     int toAdd = System.Math.Min(minedAmount, target.ResourceAmount);
