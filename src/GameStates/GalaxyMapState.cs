@@ -285,8 +285,8 @@ namespace StarmadeRemake.GameStates
             var forward = GetCameraForward();
             // Right and up are rebuilt from forward every frame. Space and Ctrl still move along
             // world Up, not camera up.
-            var right = Vector3.Normalize(Vector3.Cross(Vector3.Up, forward));
-            var up = Vector3.Normalize(Vector3.Cross(forward, right));
+            var right = Vector3.Normalize(Vector3.Cross(forward, Vector3.Up));
+            var up = Vector3.Normalize(Vector3.Cross(right, forward));
 
             var movement = Vector3.Zero;
             if (InputManager.IsKeyDown(Keys.W)) movement += forward;
@@ -591,7 +591,7 @@ namespace StarmadeRemake.GameStates
                 }
 
                 // Apply luminosity-based brightness
-                starColor.A = (byte)(size * StarUpdateDistance);
+                starColor.A = (byte)MathHelper.Clamp(size * StarUpdateDistance, 0f, 255f);
 
                 for (int c = 0; c < 4; c++)
                 {
