@@ -740,9 +740,9 @@ public class MultiplayerMenuState : IGameState
 
         // Chat area
         var chatY = panelY + 180;
-        // The chat box is 400 − 200 = 200 px tall, starting 180 px into the panel. It ends at y
-        // 380, just above the input bar at panelHeight − 35.
-        var chatHeight = panelHeight - 200;
+        // The chat box is 400 − 35 − 180 = 185 px tall, starting 180 px into the panel. It ends at y
+        // 365, just above the input bar at panelHeight − 35.
+        var chatHeight = panelHeight - 35 - 180;
         var chatPanelHeight = chatHeight;
 
         // Chat panel
