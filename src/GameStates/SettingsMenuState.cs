@@ -743,9 +743,9 @@ public class SettingsMenuState : IGameState
             for (int i = 0; i < categorySettings.Count; i++)
             {
                 var setting = categorySettings[i];
-                // A struct never compares equal to null, so every row, including Controls and
-                // Graphics rows, can start a drag if the press lands in its bar area.
-                if (setting.AdjustAction == null)
+                // Every row carries a non-null AdjustAction, so Graphics rows and rows whose Min
+                // equals Max (Controls) are skipped here and cannot start a drag.
+                if (setting.AdjustAction == null || _currentCategory == SettingsCategory.Graphics || setting.Max <= setting.Min)
                     continue;
                 
                 int y = listStartY + 20 + (i * 50);
