@@ -347,17 +347,15 @@ public class UniverseMapState : IGameState
         // Draw connections to hyperwarp target
         if (_game.Universe.HyperwarpTarget != null && _game.Universe.CurrentGalaxyData != null)
         {
-            var currentScreenPos = UniverseToScreen(_game.Universe.CurrentGalaxyData.UniversePosition);
-            var targetScreenPos = UniverseToScreen(_game.Universe.HyperwarpTarget.UniversePosition);
-            DrawDashedLine(currentScreenPos, targetScreenPos, HyperwarpTargetColor, 2, 8, 4);
+            if (TryProjectSegment(_game.Universe.CurrentGalaxyData.UniversePosition, _game.Universe.HyperwarpTarget.UniversePosition, out var currentScreenPos, out var targetScreenPos))
+                DrawDashedLine(currentScreenPos, targetScreenPos, HyperwarpTargetColor, 2, 8, 4);
         }
 
         // Draw connections from current to selected galaxy
         if (_selectedGalaxy != null && _game.Universe.CurrentGalaxyData != null && _selectedGalaxy != _game.Universe.CurrentGalaxyData)
         {
-            var currentScreenPos = UniverseToScreen(_game.Universe.CurrentGalaxyData.UniversePosition);
-            var selectedScreenPos = UniverseToScreen(_selectedGalaxy.UniversePosition);
-            DrawLine(currentScreenPos, selectedScreenPos, new Color(100, 150, 255, 80), 1);
+            if (TryProjectSegment(_game.Universe.CurrentGalaxyData.UniversePosition, _selectedGalaxy.UniversePosition, out var currentScreenPos, out var selectedScreenPos))
+                DrawLine(currentScreenPos, selectedScreenPos, new Color(100, 150, 255, 80), 1);
         }
 
         // Draw galaxies
@@ -407,17 +405,13 @@ public class UniverseMapState : IGameState
         // X lines (along Z axis)
         for (float x = startX; x <= endX; x += gridSpacing)
         {
-            var start = UniverseToScreen(new Vector3(x, 0, startZ));
-            var end = UniverseToScreen(new Vector3(x, 0, endZ));
-            DrawLine(start, end, GridColor, 1);
+            DrawWorldLine(new Vector3(x, 0, startZ), new Vector3(x, 0, endZ), GridColor);
         }
 
         // Z lines (along X axis)
         for (float z = startZ; z <= endZ; z += gridSpacing)
         {
-            var start = UniverseToScreen(new Vector3(startX, 0, z));
-            var end = UniverseToScreen(new Vector3(endX, 0, z));
-            DrawLine(start, end, GridColor, 1);
+            DrawWorldLine(new Vector3(startX, 0, z), new Vector3(endX, 0, z), GridColor);
         }
 
         // Draw crosshair at origin if visible
@@ -703,12 +697,12 @@ public class UniverseMapState : IGameState
 
         // Avoid division by zero
         float z = rotatedPos.Z;
-        // Points at or behind the camera are clamped to depth 1 rather than culled, so they still
-        // map to a finite screen position instead of dividing by zero or flipping sign. Such
-        // points can land far off screen; DrawGalaxy's culling margin removes most of them.
+        // Points nearer than depth 1, including those behind the camera, are not visible; they are
+        // sent far off screen so DrawGalaxy culls them and picking ignores them. Lines are clipped
+        // just beyond this depth before projection.
         if (z < near)
         {
-            z = near;
+            return new Vector2(-100000f, -100000f);
         }
 
         // Focal length in pixels from a 45° field of view: with a 1080-pixel short side, 540 /
@@ -723,6 +717,33 @@ public class UniverseMapState : IGameState
         screenY *= _mapZoom;
 
         return center + new Vector2(screenX, screenY);
+    }
+
+    private float CameraDepth(Vector3 universePos)
+    {
+        var rotation = Matrix.CreateRotationY(_mapYaw) * Matrix.CreateRotationX(_mapPitch);
+        return Vector3.Transform(universePos - _mapCameraPos, rotation).Z;
+    }
+
+    // Just beyond UniverseToScreen's near depth of 1, so a clipped end never rounds behind it
+    private const float ClipDepth = 1.01f;
+
+    private bool TryProjectSegment(Vector3 a, Vector3 b, out Vector2 screenA, out Vector2 screenB)
+    {
+        float za = CameraDepth(a), zb = CameraDepth(b);
+        screenA = screenB = default;
+        if (za < ClipDepth && zb < ClipDepth) return false;
+        if (za < ClipDepth) a = Vector3.Lerp(a, b, (ClipDepth - za) / (zb - za));
+        else if (zb < ClipDepth) b = Vector3.Lerp(b, a, (ClipDepth - zb) / (za - zb));
+        screenA = UniverseToScreen(a);
+        screenB = UniverseToScreen(b);
+        return true;
+    }
+
+    private void DrawWorldLine(Vector3 a, Vector3 b, Color color)
+    {
+        if (TryProjectSegment(a, b, out var screenA, out var screenB))
+            DrawLine(screenA, screenB, color, 1);
     }
 
     private void DrawLine(Vector2 start, Vector2 end, Color color, int thickness)
