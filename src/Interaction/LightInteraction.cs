@@ -30,9 +30,9 @@ public class LightInteraction : IBlockInteraction
     public string GetPromptForState(Ship ship, Point3 blockCoord, Block block)
     {
         var state = ship.BlockStates.Get(blockCoord);
-        // A missing state is reported as on, while a newly created state starts with the powered
+        // A missing state is reported as off, matching a newly created state that starts with the powered
         // bit clear.
-        bool isOn = state?.HasFlag(BlockState.FLAG_POWERED) ?? true; // Default to on
+        bool isOn = state?.HasFlag(BlockState.FLAG_POWERED) ?? false; // Default to off
         return isOn ? "Press E to Turn Off" : "Press E to Turn On";
     }
 }
