@@ -730,11 +730,13 @@ namespace StarmadeRemake.Networking
             switch (type)
             {
                 case PacketType.JoinAccept:
-                    HandleJoinAccept(reader);
+                    if (!IsHost)
+                        HandleJoinAccept(reader);
                     break;
 
                 case PacketType.PlayerJoined:
-                    HandlePlayerJoined(reader);
+                    if (!IsHost)
+                        HandlePlayerJoined(reader);
                     break;
 
                 case PacketType.PlayerDisconnect:
@@ -742,7 +744,8 @@ namespace StarmadeRemake.Networking
                     break;
 
                 case PacketType.GameStart:
-                    HandleGameStart(reader);
+                    if (!IsHost)
+                        HandleGameStart(reader);
                     break;
 
                 case PacketType.PlayerState:
