@@ -677,9 +677,9 @@ namespace StarmadeRemake.Rendering
             float spin, Vector3 spinAxis, float diskInner, float diskOuter, bool isSupermassive,
             RenderTarget2D sceneTexture = null)
         {
-            // This returns without changes when quality is low. DrawLensingAndEventHorizon can
-            // then draw with parameters left over from an earlier call.
-            if (_blackHoleShader == null || !_shadersEnabled) return;
+            // The quality setting is checked by the callers that honour it, so this sets the
+            // parameters whenever the shader exists.
+            if (_blackHoleShader == null) return;
 
             _blackHoleShader.Parameters["Time"]?.SetValue(_time);
             _blackHoleShader.Parameters["CameraPosition"]?.SetValue(Vector3.Zero);
