@@ -324,7 +324,7 @@ namespace StarmadeRemake.Rendering
             if (moveDirection != Vector3.Zero)
             {
                 moveDirection = Vector3.Normalize(moveDirection);
-                Position += moveDirection * currentSpeed * deltaTime;
+                WorldPosition += new StarmadeRemake.Core.DVector3(moveDirection * currentSpeed * deltaTime);
             }
         }
         
