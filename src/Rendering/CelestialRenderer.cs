@@ -571,7 +571,7 @@ namespace StarmadeRemake.Rendering
                         // Scales the combined noise by 0.8 to 1.2 per vertex. With weights of 0.3,
                         // 0.15 and 0.08, the radius stays roughly within 1 ± 0.64.
                         float individualRandom = 1.0f + ((float)rand.NextDouble() - 0.5f) * 0.4f;
-                        noiseField[y, x] = 1.0f + combinedNoise * individualRandom;
+                        noiseField[y, x] = x == AsteroidSegments ? noiseField[y, 0] : 1.0f + combinedNoise * individualRandom;
                     }
                 }
                 
@@ -598,11 +598,10 @@ namespace StarmadeRemake.Rendering
                         // Compute normal from neighboring vertices
                         float rDiff = (y < AsteroidSegments ? noiseField[y + 1, x] : noiseField[y, x]) - 
                                       (y > 0 ? noiseField[y - 1, x] : noiseField[y, x]);
-                        // Column AsteroidSegments duplicates column 0. Wrapping through
-                        // (AsteroidSegments + 1) and back to AsteroidSegments keeps the difference
-                        // continuous across the seam.
-                        float phiDiff = noiseField[y, (x + 1) % (AsteroidSegments + 1)] - 
-                                        noiseField[y, x > 0 ? x - 1 : AsteroidSegments];
+                        // Column AsteroidSegments duplicates column 0, so across the seam the
+                        // neighbours are columns 1 and AsteroidSegments - 1 for both seam columns.
+                        float phiDiff = noiseField[y, x < AsteroidSegments ? x + 1 : 1] - 
+                                        noiseField[y, x > 0 ? x - 1 : AsteroidSegments - 1];
                         
                         var tangentTheta = new Vector3(
                             MathF.Cos(phi) * MathF.Cos(theta),
@@ -763,7 +762,7 @@ namespace StarmadeRemake.Rendering
             {
                 // The fallback DrawClouds switches depth to DepthRead for its own draw. The state
                 // set here is therefore only a baseline, and later passes must set their own.
-                _device.BlendState = BlendState.Opaque;
+                _device.BlendState = BlendState.AlphaBlend;
                 _device.DepthStencilState = DepthStencilState.Default;
                 _device.RasterizerState = RasterizerState.CullCounterClockwise;
                 
@@ -1069,7 +1068,7 @@ namespace StarmadeRemake.Rendering
                     // Darkest in umbra
                     if (perpDistance < casterRadius * 0.7f)
                     {
-                        shadowIntensity = MathHelper.Lerp(0.1f, shadowIntensity, perpDistance / (casterRadius * 0.7f));
+                        shadowIntensity = MathHelper.Lerp(1f, shadowIntensity, perpDistance / (casterRadius * 0.7f));
                     }
                     
                     // Apply shadow - moons cast lighter shadows
