@@ -132,10 +132,10 @@ namespace StarmadeRemake.Rendering
                 {
                     // Each layer is scaled to the quality setting. The raw asset is disposed only
                     // when ScaleTexture returned a new texture, since it may return the same
-                    // instance.
+                    // instance, and no later layer loads the same cached asset.
                     var rawAlbedo = content.Load<Texture2D>(RockTextureNames[i]);
                     _rockAlbedos[i] = ScaleTexture(rawAlbedo);
-                    if (_rockAlbedos[i] != rawAlbedo) rawAlbedo.Dispose();
+                    if (_rockAlbedos[i] != rawAlbedo && Array.IndexOf(RockTextureNames, RockTextureNames[i], i + 1) < 0) rawAlbedo.Dispose();
                     rocksLoaded++;
                 }
                 catch (Exception) 
@@ -147,7 +147,7 @@ namespace StarmadeRemake.Rendering
                 {
                     var rawNormal = content.Load<Texture2D>(RockNormalNames[i]);
                     _rockNormals[i] = ScaleTexture(rawNormal);
-                    if (_rockNormals[i] != rawNormal) rawNormal.Dispose();
+                    if (_rockNormals[i] != rawNormal && Array.IndexOf(RockNormalNames, RockNormalNames[i], i + 1) < 0) rawNormal.Dispose();
                 }
                 catch { _rockNormals[i] = null; } 
                 
