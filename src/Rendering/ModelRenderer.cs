@@ -240,9 +240,9 @@ namespace StarmadeRemake.Rendering
                         // Technique: try to set a reasonably-named technique
                         try
                         {
-                            // The technique is looked up again for every part. If the lookup
-                            // throws, the effect keeps its current technique.
-                            effect.CurrentTechnique = effect.Techniques["ModelRendering"];
+                            // The technique is looked up again for every part. A missing one
+                            // gives null, and the effect keeps its current technique.
+                            effect.CurrentTechnique = effect.Techniques["ModelRendering"] ?? effect.CurrentTechnique;
                         }
                         catch
                         {
@@ -389,7 +389,7 @@ namespace StarmadeRemake.Rendering
                         {
                             // This behaves as in DrawModelWithEffect: a failed lookup leaves the
                             // current technique in place.
-                            effect.CurrentTechnique = effect.Techniques["ModelRendering"];
+                            effect.CurrentTechnique = effect.Techniques["ModelRendering"] ?? effect.CurrentTechnique;
                         }
                         catch { }
                     }
