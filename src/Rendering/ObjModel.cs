@@ -103,10 +103,10 @@ public class ObjModel
         // Build vertex + index arrays. Every face is triangle-fanned so N>3
         // faces still produce valid triangles.
         var vertexList = new List<VertexPositionNormalTexture>();
-        var indices = new List<ushort>();
+        var indices = new List<int>();
         // The key is the whole triple, so one position used with two different normals becomes two
         // separate vertices.
-        var vertexMap = new Dictionary<(int v, int vt, int vn), ushort>();
+        var vertexMap = new Dictionary<(int v, int vt, int vn), int>();
 
         foreach (var face in faces)
         {
@@ -115,9 +115,9 @@ public class ObjModel
             // b, c) and (a, c, d); N vertices give N - 2 triangles.
             for (int i = 1; i < face.Length - 1; i++)
             {
-                ushort i0 = GetOrAddVertex(face[0], positions, normals, texCoords, vertexList, vertexMap);
-                ushort i1 = GetOrAddVertex(face[i], positions, normals, texCoords, vertexList, vertexMap);
-                ushort i2 = GetOrAddVertex(face[i + 1], positions, normals, texCoords, vertexList, vertexMap);
+                int i0 = GetOrAddVertex(face[0], positions, normals, texCoords, vertexList, vertexMap);
+                int i1 = GetOrAddVertex(face[i], positions, normals, texCoords, vertexList, vertexMap);
+                int i2 = GetOrAddVertex(face[i + 1], positions, normals, texCoords, vertexList, vertexMap);
                 indices.Add(i0);
                 indices.Add(i1);
                 indices.Add(i2);
@@ -127,7 +127,7 @@ public class ObjModel
         model.VertexBuffer = new VertexBuffer(device, typeof(VertexPositionNormalTexture), vertexList.Count, BufferUsage.WriteOnly);
         model.VertexBuffer.SetData(vertexList.ToArray());
 
-        model.IndexBuffer = new IndexBuffer(device, IndexElementSize.SixteenBits, indices.Count, BufferUsage.WriteOnly);
+        model.IndexBuffer = new IndexBuffer(device, IndexElementSize.ThirtyTwoBits, indices.Count, BufferUsage.WriteOnly);
         model.IndexBuffer.SetData(indices.ToArray());
 
         // Every triangle uses exactly three indices.
@@ -136,13 +136,13 @@ public class ObjModel
         return model;
     }
 
-    private static ushort GetOrAddVertex(
+    private static int GetOrAddVertex(
         (int v, int vt, int vn) key,
         List<Vector3> vertices,
         List<Vector3> normals,
         List<Vector2> texCoords,
         List<VertexPositionNormalTexture> vertexList,
-        Dictionary<(int, int, int), ushort> vertexMap)
+        Dictionary<(int, int, int), int> vertexMap)
     {
         if (vertexMap.TryGetValue(key, out var index))
             return index;
@@ -155,9 +155,9 @@ public class ObjModel
         // A zero-length normal from the file is also replaced with up.
         if (normal == Vector3.Zero) normal = Vector3.Up;
 
-        // The new index is the vertex's position in vertexList, narrowed to ushort to match the
-        // sixteen-bit index buffer.
-        ushort newIndex = (ushort)vertexList.Count;
+        // The new index is the vertex's position in vertexList; the index buffer is thirty-two-bit,
+        // so meshes past 65535 vertices keep their indices.
+        int newIndex = vertexList.Count;
         vertexList.Add(new VertexPositionNormalTexture(position, normal, texCoord));
         vertexMap[key] = newIndex;
         return newIndex;
