@@ -438,6 +438,9 @@ namespace StarmadeRemake.UI
             {
                 _selectedIndex = Math.Max(0, _filteredBlocks.Count - 1);
             }
+
+            int totalRows = (_filteredBlocks.Count + _gridColumns - 1) / _gridColumns;
+            _scrollOffset = Math.Clamp(_scrollOffset, 0, Math.Max(0, totalRows - _maxVisibleRows));
         }
 
         /// <summary>
