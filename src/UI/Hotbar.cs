@@ -170,7 +170,7 @@ namespace StarmadeRemake.UI
                 if (slotBounds.Contains(mousePos))
                 {
                     // Check if mouse is pressed (not just down)
-                    if (_uiSystem?.IsMouseDown() == false && InputManager.IsLeftMousePressed())
+                    if (_uiSystem != null && InputManager.IsLeftMousePressed())
                     {
                         // Writes the field directly, skipping the SelectedIndex range check; i is
                         // always a valid index here.
