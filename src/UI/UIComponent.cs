@@ -51,6 +51,13 @@ namespace StarmadeRemake.UI
         public virtual void Initialize(UISystem uiSystem)
         {
             _uiSystem = uiSystem;
+            
+            // Pass the UI system on to children added before this component was initialised
+            foreach (var child in _children)
+            {
+                if (child._uiSystem != uiSystem)
+                    child.Initialize(uiSystem);
+            }
         }
         
         /// <summary>
@@ -134,8 +141,8 @@ namespace StarmadeRemake.UI
         }
         
         /// <summary>
-        /// When this component has not yet been initialised, the child receives a null UI system,
-        /// and components that need it skip drawing.
+        /// When this component has not yet been initialised, the child receives a null UI system
+        /// until this component is initialised, which then initialises its children.
         /// </summary>
         public void AddChild(UIComponent child)
         {
