@@ -83,8 +83,8 @@ namespace StarmadeRemake.Voxels
                 BlockFacing.Back => Matrix.CreateRotationY(MathHelper.Pi),
                 BlockFacing.Up => Matrix.CreateRotationX(-MathHelper.PiOver2),
                 BlockFacing.Down => Matrix.CreateRotationX(MathHelper.PiOver2),
-                BlockFacing.Right => Matrix.CreateRotationY(-MathHelper.PiOver2),
-                BlockFacing.Left => Matrix.CreateRotationY(MathHelper.PiOver2),
+                BlockFacing.Right => Matrix.CreateRotationY(MathHelper.PiOver2),
+                BlockFacing.Left => Matrix.CreateRotationY(-MathHelper.PiOver2),
                 _ => Matrix.Identity
             };
 
@@ -94,10 +94,10 @@ namespace StarmadeRemake.Voxels
             {
                 BlockFacing.Forward => Matrix.CreateRotationZ(rollAngle),
                 BlockFacing.Back => Matrix.CreateRotationZ(-rollAngle),
-                BlockFacing.Up => Matrix.CreateRotationY(rollAngle),
-                BlockFacing.Down => Matrix.CreateRotationY(-rollAngle),
-                BlockFacing.Right => Matrix.CreateRotationX(rollAngle),
-                BlockFacing.Left => Matrix.CreateRotationX(-rollAngle),
+                BlockFacing.Up => Matrix.CreateRotationZ(rollAngle),
+                BlockFacing.Down => Matrix.CreateRotationZ(-rollAngle),
+                BlockFacing.Right => Matrix.CreateRotationZ(rollAngle),
+                BlockFacing.Left => Matrix.CreateRotationZ(-rollAngle),
                 _ => Matrix.Identity
             };
 
