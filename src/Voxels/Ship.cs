@@ -286,8 +286,13 @@ public class Ship
         // 转换到飞船本地空间
         var delta = sphereCenter - WorldPosition;
         
-        // 计算飞船的边界半径（最大尺寸的一半）
-        float shipRadius = GetMaxDimension() * 0.5f;
+        // 计算飞船的边界半径（原点到包围盒最远角的距离）
+        var (bbMin, bbMax) = GetBoundingBox();
+        var farCorner = new Vector3(
+            Math.Max(Math.Abs(bbMin.X), Math.Abs(bbMax.X)),
+            Math.Max(Math.Abs(bbMin.Y), Math.Abs(bbMax.Y)),
+            Math.Max(Math.Abs(bbMin.Z), Math.Abs(bbMax.Z)));
+        float shipRadius = farCorner.Length() * ShipRenderer.RenderScale;
         
         // 快速排除：如果距离超过飞船半径 + 球半径，则不可能碰撞
         if ((float)delta.Length() > shipRadius + sphereRadius + ShipRenderer.RenderScale * 2f)
@@ -506,7 +511,7 @@ public class Ship
             Quaternion bodyQuat = Quaternion.CreateFromRotationMatrix(bodyRot);
             
             // 飞船相对于天体的局部旋转 = 逆天体旋转 * 飞船世界旋转
-            LocalRotationRelativeToBody = Quaternion.Concatenate(Quaternion.Inverse(bodyQuat), Rotation);
+            LocalRotationRelativeToBody = Quaternion.Concatenate(Rotation, Quaternion.Inverse(bodyQuat));
             
             // 将局部位置转换到天体本地坐标系
             Matrix invBodyRot = Matrix.Transpose(bodyRot);
@@ -557,7 +562,7 @@ public class Ship
             
             // 更新相对旋转
             Quaternion bodyQuat = Quaternion.CreateFromRotationMatrix(bodyRot);
-            LocalRotationRelativeToBody = Quaternion.Concatenate(Quaternion.Inverse(bodyQuat), Rotation);
+            LocalRotationRelativeToBody = Quaternion.Concatenate(Rotation, Quaternion.Inverse(bodyQuat));
         }
         else
         {
@@ -670,6 +675,8 @@ public class Ship
                 chunk.DisposeMesh();
             }
             Chunks.Clear();
+            _turretsDirty = true;
+            _statsDirty = true;
             
             int chunkCount = reader.GetUShort();
             for (int c = 0; c < chunkCount; c++)
