@@ -187,10 +187,10 @@ public static class VoxelRaycaster
         else
         {
             // When moving in the negative direction from an exact integer, the next boundary is
-            // one whole cell away rather than zero.
+            // the origin itself, zero away, since the current cell starts there.
             nextBoundary = MathF.Ceiling(origin) - 1;
             if (MathF.Floor(origin) == origin)
-                nextBoundary = origin - 1;
+                nextBoundary = origin;
         }
 
         return (nextBoundary - origin) / direction;
