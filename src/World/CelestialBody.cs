@@ -141,9 +141,10 @@ namespace StarmadeRemake.World
 
         public void ApplyState(CelestialBodyState state)
         {
-            // Goes through Position, so each Update rebuilds WorldPosition from the Vector3 value
-            // even when the body did not move.
-            Position = state.Position;
+            // Goes through Position only when the body moved, so a body that did not move keeps
+            // its double-precision WorldPosition.
+            if (state.Position != Position)
+                Position = state.Position;
             OrbitalAngle = state.OrbitalAngle;
             RotationAngle = state.RotationAngle;
         }
