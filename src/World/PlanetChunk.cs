@@ -229,9 +229,7 @@ public class PlanetChunk : IDisposable
         
         // 3D continuous normal
         Vector3 normal = r > 0.001f ? (worldPos / r) : Vector3.Up;
-        // absY is near 1 at the poles and near 0 at the equator, so the later band labelled polar
-        // (absY < 0.25) actually sits around the equator and the tropical band sits toward the
-        // poles.
+        // absY is near 1 at the poles and near 0 at the equator.
         float absY = MathF.Abs(normal.Y); // Slope factor: 0 = equator edge, 1 = poles
         
         // Calculate smooth coordinates for 3D noise simulation on the sphere
@@ -337,7 +335,8 @@ public class PlanetChunk : IDisposable
         }
         
         // 5. POLAR & TEMPERATE MEADOWS / FOREST SOIL / PLAINS
-        if (absY < 0.25f) // Very high latitude (Polar region)
+        float latBand = 0.72f - absY; // 0 at the snow line, 0.72 at the equator
+        if (latBand < 0.25f) // Very high latitude (Polar region)
         {
             float polarTone = noise;
             // Polar tundra / permafrost / ice gaps
@@ -370,7 +369,7 @@ public class PlanetChunk : IDisposable
                 );
             }
         }
-        else if (absY < 0.55f) // Temperate Belt / Lower Coastal Plains
+        else if (latBand < 0.55f) // Temperate Belt / Lower Coastal Plains
         {
             if (relHeight < 0.06f) // Sea-level coastal band
             {
@@ -389,11 +388,11 @@ public class PlanetChunk : IDisposable
             }
         }
         
-        // 6. TROPICAL / ARID EQUATORIAL BELT (absY >= 0.55f)
+        // 6. TROPICAL / ARID EQUATORIAL BELT (latBand >= 0.55f)
         float tropicalTone = noise;
-        // This branch only runs for absY in 0.55..0.72, because larger values were handled by the
-        // snow band, so drynessFactor stays in 0..1.
-        float drynessFactor = (absY - 0.55f) / 0.17f; // 0 at 0.55 -> 1.0 at 0.72
+        // This branch only runs for latBand in 0.55..0.72, because absY is never negative,
+        // so drynessFactor stays in 0..1.
+        float drynessFactor = (latBand - 0.55f) / 0.17f; // 0 at 0.55 -> 1.0 at 0.72
         
         // Arid biome colors: goes from lush Grass (Jungle) to Dirt (Savanna/Sands)
         Color tropicalGrass = new Color((int)(pc.Grass.R * 0.75f), (int)(pc.Grass.G * 0.85f), (int)(pc.Grass.B * 0.7f));
