@@ -192,10 +192,10 @@ public class PlanetTerrainGenerator
             
             if (combinedContinent > 0.35f)
             {
-                // The shelf term adds up to 15% more depth close to the coast; it is 0 at 0.42 and
-                // full at 0.35.
+                // The shelf term scales the floor up toward the coast; it has no effect at 0.35 and
+                // brings the floor to 0 at 0.42.
                 float shallowZone = (combinedContinent - 0.35f) / 0.07f;
-                oceanFloor -= (1f - shallowZone) * _maxTerrainHeight * 0.15f;
+                oceanFloor *= 1f - shallowZone;
             }
         }
 
