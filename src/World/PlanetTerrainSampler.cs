@@ -99,7 +99,7 @@ public class PlanetTerrainSampler
         _tectonicNoise.SetFrequency(baseFreq * PlanetTerrainSettings.TectonicScale);
         _tectonicNoise.SetCellularDistanceFunction(FastNoiseLite.CellularDistanceFunction.EuclideanSq);
         // Distance2Div returns the ratio of nearest to second-nearest cell distance, which peaks
-        // near plate borders; SampleHeight inverts it so borders score high.
+        // near plate borders; SampleHeight uses it directly so borders score high.
         _tectonicNoise.SetCellularReturnType(FastNoiseLite.CellularReturnType.Distance2Div);
         _tectonicNoise.SetCellularJitter(0.9f);
         
@@ -256,9 +256,9 @@ public class PlanetTerrainSampler
         // Major structural boundaries that influence all terrain
         float tectonicVal1 = _tectonicNoise.GetNoise(warpedX * 0.5f, warpedY * 0.5f, warpedZ * 0.5f);
         float tectonicVal2 = _tectonicNoise2.GetNoise(warpedX * 0.5f, warpedY * 0.5f, warpedZ * 0.5f);
-        // Noise is remapped from [-1, 1] to [0, 1] and inverted; the 0.7 power widens the high
+        // Noise is remapped from [-1, 1] to [0, 1]; the 0.7 power widens the high
         // band, e.g. 0.5 becomes about 0.62.
-        float tectonicMask = 1f - MathHelper.Clamp((tectonicVal1 + 1f) * 0.5f, 0f, 1f);
+        float tectonicMask = MathHelper.Clamp((tectonicVal1 + 1f) * 0.5f, 0f, 1f);
         tectonicMask = MathF.Pow(tectonicMask, 0.7f);
         float tectonicMask2 = (tectonicVal2 + 1f) * 0.5f;
         // Weighted 70/30 blend of the two plate layers, so the mask stays in [0, 1] before
