@@ -122,8 +122,8 @@ namespace StarmadeRemake.World
             GlobalPlateauFrequency = 0.2f;
             GlobalPlateauSharpness = 6.0f;
             MesaFormation = 0.4f;
-            GlobalDesertDuneAmplitude = 0.2f;
-            GlobalDesertDuneFrequency = 4.0f;
+            GlobalDesertDuneAmplitude = 0.15f;
+            GlobalDesertDuneFrequency = 3.0f;
             GlobalVolcanicIntensity = 0.9f;
             GlobalVolcanicConeHeight = 1.0f;
             GlobalVolcanicFrequency = 0.18f;
