@@ -832,6 +832,9 @@ namespace StarmadeRemake.World
             _worldPosition = (DVector3)worldPosition;
 
             SetGravityPlanet(planet);
+            _worldPosition = (DVector3)worldPosition;
+            if (planet != null)
+                _localPosition = _worldPosition - (DVector3)planet.Body.Position;
 
             LinearVelocity = Vector3.Zero;
             AngularVelocity = Vector3.Zero;
