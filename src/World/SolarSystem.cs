@@ -321,7 +321,7 @@ public class SolarSystem
         // ============================================================
         // Transformation factors:
         // - Positions: WorldScale (1.0e-5)
-        // - Orbital Radius: WorldScale * 50 * 9 (bodies) and * 50 * 5 (asteroids)
+        // - Orbital Radius: WorldScale * 50 * 9 (bodies and asteroids)
         // - Body Radius/size and rings: WorldScale * 50 * 20; asteroid radius: WorldScale (metres)
 
         // Transform planetary bodies (star / planets / moons / stations)
@@ -347,7 +347,7 @@ public class SolarSystem
             asteroid.Position = asteroid.Position * WorldScale;
             asteroid.Radius *= WorldScale;
             
-            asteroid.OrbitalRadius *= (WorldScale * 50f * 5f);
+            asteroid.OrbitalRadius *= (WorldScale * 50f * 9f);
             asteroid.RingInnerRadius *= (WorldScale * 50f * 20f);
             asteroid.RingOuterRadius *= (WorldScale * 50f * 20f);
         }
