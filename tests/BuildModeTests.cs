@@ -1,3 +1,4 @@
+using Microsoft.Xna.Framework;
 using StarmadeRemake.GameStates;
 using StarmadeRemake.Voxels;
 using Xunit;
@@ -56,6 +57,13 @@ public class BuildModeTests
         Assert.True(editor.PlaceBlock(new Point3(3, 0, 0), BlockDatabase.HULL_ID, BlockFacing.Right));
         Assert.Equal(BlockFacing.Right, ship.GetBlockAt(new Point3(3, 0, 0)).Facing);
         Assert.Equal(BlockFacing.Left, ship.GetBlockAt(new Point3(-3, 0, 0)).Facing);
+        // The block's model is turned so its forward (+Z) points where it faces, at every roll.
+        foreach (var facing in Enum.GetValues<BlockFacing>())
+            for (int roll = 0; roll < 4; roll++)
+            {
+                var block = Block.Create(BlockDatabase.HULL_ID, facing, roll);
+                Assert.True(Vector3.Distance(block.GetFacingDirection(), Vector3.Transform(Vector3.UnitZ, block.GetRotationMatrix())) < 1e-4f, $"{facing} roll {roll}");
+            }
         editor.MirrorPlane[0] = 1;
         Assert.True(editor.RemoveBlock(new Point3(3, 0, 0)));
         Assert.True(ship.GetBlockAt(new Point3(-1, 0, 0)).IsAir);

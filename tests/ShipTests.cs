@@ -185,5 +185,13 @@ public class ShipTests
 
         // Pointing away from the ship finds nothing.
         Assert.False(VoxelRaycaster.Raycast(ship, eye, -Vector3.Transform(Vector3.UnitX, ship.Rotation)).Hit);
+
+        // A small sphere resting on the far end of a ship that runs one way from its origin
+        // touches that end block.
+        var line = new Ship();
+        for (int z = 0; z < 20; z++)
+            line.SetBlockAt(new Point3(0, 0, z), Block.Create(BlockDatabase.HULL_ID));
+        var touch = line.CheckSphereCollision(line.WorldPosition + new DVector3(new Vector3(0.5f, 1.1f, 19.5f) * s), 0.25f * s);
+        Assert.Equal(new Point3(0, 0, 19), touch?.HitBlockCoord);
     }
 }

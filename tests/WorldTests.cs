@@ -27,6 +27,9 @@ public class WorldTests
             var planets = system.MeshPlanets
                 .Select(m => $"{m.Body.Name} {m.Radius} {m.Body.Position} {m.NoiseParams.Seed}")
                 .ToArray();
+            // The outer asteroid belt lies beyond the outermost planet's orbit.
+            float outermost = system.Bodies.Where(b => b.Parent == system.Star).Max(b => b.OrbitalRadius);
+            Assert.True(system.Asteroids.Where(a => a.Id.StartsWith("asteroid_OA")).Min(a => a.OrbitalRadius) > outermost);
             return (system.Name, planets, largest.GetAltitude(probe));
         }
 
@@ -85,6 +88,13 @@ public class WorldTests
         Vector3 lifted = surface + up * 0.2f;
         var boxAbove = planet.CheckCollision(new BoundingBox(lifted - half, lifted + half));
         Assert.False(boxAbove.HasValue && boxAbove.Value.HasCollision);
+
+        // A ship landed there turns with the planet and keeps its heading on the surface.
+        var ship = new StarmadeRemake.Voxels.Ship { Rotation = Quaternion.Normalize(Quaternion.CreateFromYawPitchRoll(0.3f, 0.9f, -0.2f)) };
+        var heading = ship.Rotation;
+        ship.SetReferenceBody(body, isLanded: true);
+        ship.SyncWorldPositionFromReference();
+        Assert.True(MathF.Abs(Quaternion.Dot(heading, ship.Rotation)) > 0.9999f);
     }
 
     /// <summary>
