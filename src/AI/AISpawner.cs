@@ -134,7 +134,7 @@ public class AISpawner
                 // Distance from the player is MinSpawnDistance + rand * MaxSpawnDistance, giving
                 // 500 to 3500 m. Height varies by ±250 m.
                 float angle = (float)random.NextDouble() * MathF.PI * 2f;
-                float vert = (float)(random.NextDouble() - 0.5) * WorldConstants.MetersToWorld(MinSpawnDistance);
+                float vert = (float)(random.NextDouble() - 0.5) * WorldConstants.MetersToWorld(500f);
 
                 spawnPos = playerPosition + new Vector3(
                     MathF.Cos(angle) * dist,
@@ -181,9 +181,9 @@ public class AISpawner
 
         // Set initial patrol target
         aiShip.AI.PatrolTarget = position + new Vector3(
-            (float)(_random.NextDouble() - 0.5) * WorldConstants.MetersToWorld(MinSpawnDistance),
+            (float)(_random.NextDouble() - 0.5) * WorldConstants.MetersToWorld(500f),
             (float)(_random.NextDouble() - 0.5) * WorldConstants.MetersToWorld(100),
-            (float)(_random.NextDouble() - 0.5) * WorldConstants.MetersToWorld(MinSpawnDistance));
+            (float)(_random.NextDouble() - 0.5) * WorldConstants.MetersToWorld(500f));
 
         return aiShip;
     }

@@ -474,7 +474,7 @@ public partial class FlightModeState
             }
             
             string itemName = parts.Length > 1 ? parts[1] : kvp.Key;
-            var color = kvp.Value > 2 ? highColor : (kvp.Value > 0.5 ? medColor : (kvp.Value > ProfileSmoothFactor ? valueColor : lowColor));
+            var color = kvp.Value > 2 ? highColor : (kvp.Value > 0.5 ? medColor : (kvp.Value > 0.1 ? valueColor : lowColor));
 
             // Draw bar visualization - scale relative to 16.67ms budget (100% = full frame)
             float barWidth = (float)(kvp.Value / 16.67 * 100); // 100% bar = full frame budget

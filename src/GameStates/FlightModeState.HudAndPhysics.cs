@@ -486,7 +486,7 @@ public partial class FlightModeState : IGameState
             {
                 _isLanded = true;
             }
-            else if (_planetAltitude > WorldConstants.MetersToWorld(WarpMaxSpeedLY))
+            else if (_planetAltitude > WorldConstants.MetersToWorld(10f))
             {
                 _isLanded = false;
             }
@@ -634,7 +634,7 @@ public partial class FlightModeState : IGameState
         if (velocityIntoSurface > 0)
         {
             // Push velocity back out along the surface normal and damp it
-            _shipController.Velocity += collision.SurfaceNormal * velocityIntoSurface * WarpChargeDuration;
+            _shipController.Velocity += collision.SurfaceNormal * velocityIntoSurface * 1.5f;
             // Every velocity component, including motion along the surface, is scaled down by 30%
             // on each resolved contact.
             _shipController.Velocity *= 0.7f;

@@ -140,7 +140,7 @@ public partial class FlightModeState : IGameState
     /// </summary>
     private void DrawWarpTargetInfoPanel(StarData target, float distanceLY, float alignment, bool isAligned)
     {
-        const int maxChatMessages = 10;   // Used for text block offsets
+        const int textTopPadding = 10;   // Used for text block offsets
         
         int screenWidth = _graphicsDevice.Viewport.Width;
         int screenHeight = _graphicsDevice.Viewport.Height;
@@ -163,7 +163,7 @@ public partial class FlightModeState : IGameState
         _spriteBatch.Draw(_pixelTexture, new Rectangle(px + panelWidth - 2, py, 2, panelHeight), borderColor);
         
         // Target name
-        int yOffset = py + maxChatMessages;
+        int yOffset = py + textTopPadding;
         int centerX = px + panelWidth / 2;
         
         string title = "WARP TARGET: " + target.Name;
@@ -312,7 +312,7 @@ public partial class FlightModeState : IGameState
         const int lineThickness = 2;
         
         // Draw corner brackets (navigation style)
-        int bracketLength = MaxChatMessages;
+        int bracketLength = 10;
         
         // Top-left
         DrawLine(position + new Vector2(-markerSize, -markerSize), position + new Vector2(-markerSize + bracketLength, -markerSize), color, lineThickness);
@@ -558,7 +558,7 @@ public partial class FlightModeState : IGameState
             float progress = (_warpTime / travelTime + startOffset) % 1f;
             
             // Streak moves outward
-            float startRadius = WarpMaxSpeedLY + progress * maxRadius * WarpAlignmentThreshold;
+            float startRadius = 10f + progress * maxRadius * 0.95f;
             float endRadius = startRadius + 30f + speedFactor * 200f * (0.3f + progress * 0.7f);
             
             Vector2 start = center + new Vector2(MathF.Cos(angle) * startRadius, MathF.Sin(angle) * startRadius);
@@ -658,7 +658,7 @@ public partial class FlightModeState : IGameState
             new Vector2(centerX - progressText.Length * 3.5f, yOffset + 2), 
             Color.White, Color.Black);
         
-        yOffset += progressBarHeight + MaxChatMessages;
+        yOffset += progressBarHeight + 10;
         
         // Speed and distance info in columns
         string speedText = $"Speed: {_interstellarWarpSpeedLY:F1} ly/s";

@@ -658,7 +658,7 @@ public partial class FlightModeState : IGameState
             float metersPerSecond = WorldConstants.WorldToMeters(_shipController.Speed);
 
             // Apply stronger brake the faster you go
-            float brakeFactor = (metersPerSecond > 1000) ? 0.9f : (metersPerSecond > 100) ? 0.93f : WarpAlignmentThreshold;
+            float brakeFactor = (metersPerSecond > 1000) ? 0.9f : (metersPerSecond > 100) ? 0.93f : 0.95f;
             _shipController.Velocity *= brakeFactor;
             _shipController.AngularVelocity *= 0.9f;
 

@@ -599,7 +599,7 @@ public partial class FlightModeState : IGameState
             float ringOffset = i * 0.5f;
             // ringTime cycles over 0..2, so the radius grows to twice maxRingRadius, which is the
             // full larger screen side.
-            float ringTime = (time * WarpChargeDuration + ringOffset) % 2f; // Repeating cycle
+            float ringTime = (time * 1.5f + ringOffset) % 2f; // Repeating cycle
 
             float radius = ringTime * maxRingRadius;
             // Alpha falls linearly from full at the start of the cycle to 0 at ringTime 2.
@@ -688,8 +688,8 @@ public partial class FlightModeState : IGameState
         // Speed indicator at top center - shows current speed based on ramp
         float currentSpeed = 0.3f + MathF.Sin(transitProgress * MathF.PI) * 1.2f;
         string speedText = $"SPEED: {currentSpeed:F1}x LIGHTSPEED";
-        float speedPulse = (MathF.Sin((float)Time.TotalTime * WarpMaxSpeedLY) + 1) * 0.5f;
-        Color speedColor = Color.Lerp(new Color(50, 200, 255), Color.White, speedPulse * currentSpeed / WarpChargeDuration);
+        float speedPulse = (MathF.Sin((float)Time.TotalTime * 10f) + 1) * 0.5f;
+        Color speedColor = Color.Lerp(new Color(50, 200, 255), Color.White, speedPulse * currentSpeed / 1.5f);
         _font.DrawTextWithShadow(_spriteBatch, speedText,
             new Vector2(centerX - speedText.Length * 3.5f, 60),
             speedColor, Color.Black);

@@ -174,12 +174,12 @@ namespace StarmadeRemake.GameStates
             if (_game.Galaxy?.ActiveStar != null)
             {
                 // Position camera near the ship's current star
-                _cameraPosition = _game.Galaxy.ActiveStar.GalaxyPosition + new Vector3(0, StarUpdateDistance, -100);
+                _cameraPosition = _game.Galaxy.ActiveStar.GalaxyPosition + new Vector3(0, 50, -100);
                 _selectedStar = _game.Galaxy.ActiveStar;
             }
             else if (_game.Galaxy?.HomeStar != null)
             {
-                _cameraPosition = _game.Galaxy.HomeStar.GalaxyPosition + new Vector3(0, StarUpdateDistance, -100);
+                _cameraPosition = _game.Galaxy.HomeStar.GalaxyPosition + new Vector3(0, 50, -100);
                 _selectedStar = _game.Galaxy.HomeStar;
             }
             else
@@ -591,7 +591,7 @@ namespace StarmadeRemake.GameStates
                 }
 
                 // Apply luminosity-based brightness
-                starColor.A = (byte)MathHelper.Clamp(size * StarUpdateDistance, 0f, 255f);
+                starColor.A = (byte)MathHelper.Clamp(size * 50f, 0f, 255f);
 
                 for (int c = 0; c < 4; c++)
                 {
@@ -749,7 +749,7 @@ namespace StarmadeRemake.GameStates
 
             _targetedStar = null;
             // The crosshair pick radius is 50 px.
-            float closestToCenter = StarUpdateDistance; // Screen space threshold
+            float closestToCenter = 50f; // Screen space threshold
             float closestDistance = float.MaxValue;
 
             foreach (var star in _visibleStars)

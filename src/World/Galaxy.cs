@@ -389,7 +389,7 @@ namespace StarmadeRemake.World
                         BarLength = 0f,
                         BarWidth = 0f,
                         BarAngle = 0f,
-                        BulgeRadius = CellSize,
+                        BulgeRadius = 50f,
                         BulgeFraction = 0.3f,
                         HaloFraction = 0.2f,
                         BarFraction = 0f,

@@ -324,7 +324,7 @@ namespace StarmadeRemake.World
             float nearestDist = float.MaxValue;
 
             // Start with small radius and expand if needed
-            float[] searchRadii = new[] { GalaxyDetailDistance, 20f, 50f, this.Radius };
+            float[] searchRadii = new[] { 5f, 20f, 50f, this.Radius };
 
             foreach (float radius in searchRadii)
             {
