@@ -81,7 +81,7 @@ public partial class FlightModeState : IGameState
     /// </summary>
     public float CurrentTimeWarp => _timeWarpLevels[_timeWarpIndex];
 
-    // Cargo display (Phase 20)
+    // Cargo display
     private Panel? _cargoPanel;
     private Label? _cargoTitleLabel;
     private Panel? _cargoBarPanel;
@@ -440,10 +440,10 @@ public partial class FlightModeState : IGameState
         };
         GenerateWarpRingMesh();
 
-        // Initialize ship inventory (Phase 20)
+        // Initialize ship inventory
         _shipInventory = new Inventory();
 
-        // Initialize projectile manager (Phase 23)
+        // Initialize projectile manager
         _projectileManager = new ProjectileManager();
         _projectileRenderer = new ProjectileRenderer(_graphicsDevice);
 
@@ -785,7 +785,7 @@ public partial class FlightModeState : IGameState
 
         _uiSystem.AddComponent(_altitudePanel);
 
-        // === CARGO PANEL (bottom right, Phase 20) ===
+        // === CARGO PANEL (bottom right) ===
         _cargoPanel = new Panel
         {
             Position = new Vector2(viewport.Width - 210, viewport.Height - 120),
@@ -847,7 +847,7 @@ public partial class FlightModeState : IGameState
 
         _uiSystem.AddComponent(_cargoPanel);
 
-        // === COMBAT UI PANEL (Phase 23) ===
+        // === COMBAT UI PANEL ===
         _combatPanel = new Panel
         {
             Position = new Vector2(10, 150),
