@@ -144,10 +144,10 @@ public class Game1 : Game
             float planetRadiusWorld = targetPlanet.Radius;
             float distanceMeters = 80f;
             float distanceWorld = WorldConstants.MetersToWorld(distanceMeters);
-            float shipRadiusMeters = WorldConstants.MetersToWorld(150f);
+            float shipRadiusWorld = WorldConstants.MetersToWorld(150f);
             // Clearance is planet radius plus 80 m plus 150 m of ship margin, all in world units.
             // For example, radius R gives R + MetersToWorld(230).
-            float totalDistanceWorld = planetRadiusWorld + distanceWorld + shipRadiusMeters;
+            float totalDistanceWorld = planetRadiusWorld + distanceWorld + shipRadiusWorld;
             // The direction is taken from the origin to the planet, so the star is assumed to sit
             // at the origin. A planet exactly at the origin would normalise a zero vector.
             Vector3 awayFromStar = Vector3.Normalize(Vector3.Zero - targetPlanet.Position);

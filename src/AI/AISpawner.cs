@@ -88,9 +88,9 @@ public class AISpawner
             {
                 // Spawn near a planet surface
                 var body = planetBodies[random.Next(planetBodies.Count)];
-                float sysRadius = body.Radius;
-                float minDist = sysRadius + WorldConstants.MetersToWorld(MinSpawnDistance);
-                float maxDist = sysRadius + WorldConstants.MetersToWorld(MaxSpawnDistance);
+                float bodyRadius = body.Radius;
+                float minDist = bodyRadius + WorldConstants.MetersToWorld(MinSpawnDistance);
+                float maxDist = bodyRadius + WorldConstants.MetersToWorld(MaxSpawnDistance);
                 // The distance is measured from the body's centre. With radius R, ships land
                 // between R plus 500 m and R plus 3000 m, converted to world units.
                 float dist = minDist + (float)random.NextDouble() * (maxDist - minDist);
@@ -119,7 +119,7 @@ public class AISpawner
                             {
                                 // Move away from surface
                                 var planetNormal = vp.GetSurfaceNormal(spawnPos);
-                                spawnPos = body.Position + planetNormal * (sysRadius + WorldConstants.MetersToWorld(600f));
+                                spawnPos = body.Position + planetNormal * (bodyRadius + WorldConstants.MetersToWorld(600f));
                             }
                             // Only the first voxel planet tied to this body is checked.
                             break;

@@ -305,29 +305,29 @@ public partial class FlightModeState : IGameState
         lineY += 14;
         
         // Convert world units to real speed
-        float speedKmS = WorldConstants.WorldToMeters(speed);
+        float speedMs = WorldConstants.WorldToMeters(speed);
         string speedText;
         Color speedColor;
         
         // Format with appropriate units for readability
-        if (speedKmS < 100)
+        if (speedMs < 100)
         {
-            speedText = $"{speedKmS:F1} m/s";
+            speedText = $"{speedMs:F1} m/s";
             speedColor = HudPrimary;
         }
-        else if (speedKmS < 1000)
+        else if (speedMs < 1000)
         {
-            speedText = $"{speedKmS:F0} m/s";
+            speedText = $"{speedMs:F0} m/s";
             speedColor = HudAccent;
         }
-        else if (speedKmS < 1_000_000)
+        else if (speedMs < 1_000_000)
         {
-            speedText = $"{speedKmS / 1000f:F1} km/s";
+            speedText = $"{speedMs / 1000f:F1} km/s";
             speedColor = HudWarning;
         }
         else
         {
-            speedText = $"{speedKmS / 1_000_000f:F2} Mm/s";
+            speedText = $"{speedMs / 1_000_000f:F2} Mm/s";
             speedColor = HudDanger;
         }
         

@@ -326,8 +326,8 @@ public partial class FlightModeState : IGameState
         DrawGlitchedText("MAP", new Vector2(mapX + 4, mapY + mapSize - 12), HudDim, 910);
         // The range is shown in kilometres, switching to megametres from 1000 km, e.g. 2500 km
         // shows as "2.5Mm".
-        var rangeM = WorldConstants.WorldToMeters(mapRange) / 1000f;
-        var rt = rangeM < 1000f ? $"{rangeM:F0}km" : $"{rangeM / 1000f:F1}Mm";
+        var rangeKm = WorldConstants.WorldToMeters(mapRange) / 1000f;
+        var rt = rangeKm < 1000f ? $"{rangeKm:F0}km" : $"{rangeKm / 1000f:F1}Mm";
         DrawGlitchedText(rt, new Vector2(mapX + mapSize - 45, mapY + mapSize - 12), HudDim, 911);
     }
 

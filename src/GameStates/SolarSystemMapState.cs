@@ -864,15 +864,15 @@ namespace StarmadeRemake.GameStates
         private string FormatDistance(float worldUnits)
         {
             // The result is in metres, since MetersToWorld(1f) is the world size of one metre.
-            float km = worldUnits / WorldConstants.MetersToWorld(1f);
+            float meters = worldUnits / WorldConstants.MetersToWorld(1f);
 
             // The thresholds follow from that unit: under 1000 is shown as metres, then km, then
             // millions of km, then billions of km. For example, 2,500,000 is shown as "2,500.0
             // km".
-            if (km < 1000) return $"{km:N0} m";
-            if (km < 1000000000) return $"{km / 1000:N1} km";
-            if (km < 1000000000000) return $"{km / 1000000000:N2} million km";
-            return $"{km / 1000000000000:N2} billion km";
+            if (meters < 1000) return $"{meters:N0} m";
+            if (meters < 1000000000) return $"{meters / 1000:N1} km";
+            if (meters < 1000000000000) return $"{meters / 1000000000:N2} million km";
+            return $"{meters / 1000000000000:N2} billion km";
         }
 
         private void DrawControls()

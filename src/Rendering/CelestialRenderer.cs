@@ -897,15 +897,15 @@ namespace StarmadeRemake.Rendering
                 return;
             }
             toLight = Vector3.Normalize(toLight);
-            // Despite its name, toCamera points toward the parent body, or toward the world origin
-            // when there is no parent.
-            Vector3 toCamera = body.Parent != null
+            // toParent points toward the parent body, or toward the world origin when there is no
+            // parent.
+            Vector3 toParent = body.Parent != null
                 ? Vector3.Normalize(body.Parent.Position - body.Position)
                 : Vector3.Normalize(-body.Position);
             // 1 - dot lies in 0..2, so after the 2.4 power the brightness ranges from 0.38 up to
             // about 3.65. Example: perpendicular vectors give facingSun = 1, brightness 1.0 and
             // alpha 0.45.
-            float facingSun = MathF.Max(0f, 1f - Vector3.Dot(toLight, toCamera));
+            float facingSun = MathF.Max(0f, 1f - Vector3.Dot(toLight, toParent));
             facingSun = MathF.Pow(facingSun, 2.4f);
             float brightness = 0.38f + facingSun * 0.62f;
             

@@ -197,8 +197,8 @@ namespace StarmadeRemake.Voxels
         /// </summary>
         private void ApplySpeedLimits(float deltaTime)
         {
-            // Despite the name, this length is in world units, the same as maxSpeedWorld.
-            float currentSpeedMeters = (float)_velocity.Length();
+            // This length is in world units, the same as maxSpeedWorld.
+            float currentSpeedWorld = (float)_velocity.Length();
             
             // Get applicable speed limit
             float maxSpeedMs;
@@ -213,11 +213,11 @@ namespace StarmadeRemake.Voxels
             float maxSpeedWorld = WorldConstants.MetersToWorld(maxSpeedMs);
                 
             // Smoothly approach the speed limit (don't snap at exactly the limit)
-            if (currentSpeedMeters > maxSpeedWorld)
+            if (currentSpeedWorld > maxSpeedWorld)
             {
                 // Working in world units now
                 float targetSpeedWorld = maxSpeedWorld * 0.98f; // Approach 98% of max
-                float overSpeed = currentSpeedMeters - targetSpeedWorld;
+                float overSpeed = currentSpeedWorld - targetSpeedWorld;
                 // Removes half the excess each second: at deltaTime 0.016 and excess 100, this
                 // takes off 0.8.
                 float decelAmount = overSpeed / 2.0f * deltaTime; // Smooth exponential decay
@@ -229,11 +229,11 @@ namespace StarmadeRemake.Voxels
                 }
                 
                 // Apply deceleration smoothly
-                if (currentSpeedMeters > 0.001f)
+                if (currentSpeedWorld > 0.001f)
                 {
                     // Calculate new speed ratio
-                    float newSpeed = currentSpeedMeters - decelAmount;
-                    float ratio = newSpeed / currentSpeedMeters;
+                    float newSpeed = currentSpeedWorld - decelAmount;
+                    float ratio = newSpeed / currentSpeedWorld;
                     _velocity *= ratio;
                 }
             }

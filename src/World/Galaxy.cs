@@ -576,16 +576,16 @@ namespace StarmadeRemake.World
             bool useSecondaryArms = random.NextDouble() < 0.25 && secondaryArmCount > 0; // 25% of arm stars use secondary arms
             // Secondary arms need secondaryArmCount > 0, otherwise the primary count is used.
             // Random.Next would throw on a count of 0.
-            int activeFarmCount = useSecondaryArms ? secondaryArmCount : armCount;
+            int activeArmCount = useSecondaryArms ? secondaryArmCount : armCount;
             
             // 5. Map Logarithmic Spiral structure
-            int armId = random.Next(activeFarmCount);
+            int armId = random.Next(activeArmCount);
             // This divides by armCount, so it relies on a non-zero primary arm count. Only the
             // spiral branches call this method.
             float spiralOffset = useSecondaryArms ? (MathF.PI / armCount) : 0f; // Secondary arms are interleaved
             // Logarithmic spiral: the angle grows with log(r/8 + 1), scaled by armTightness. At r
             // = 0 the angle is just the arm's base angle.
-            float theta = (armId / (float)activeFarmCount) * MathF.PI * 2f + spiralOffset + armTightness * MathF.Log((r / 8f) + 1f);
+            float theta = (armId / (float)activeArmCount) * MathF.PI * 2f + spiralOffset + armTightness * MathF.Log((r / 8f) + 1f);
 
             // 6. Arm lane width variation
             float currentArmWidth = armWidth * (0.4f + 0.6f * (r / galaxyRadius)); // arms are 40-100% width from core to edge

@@ -109,13 +109,13 @@ namespace StarmadeRemake.World
                     // instead of clustering at the poles.
                     float phi = MathF.Acos(2f * (float)random.NextDouble() - 1f);
 
-                    float compressionZ = 0.6f;
+                    float compressionY = 0.6f;
 
                     // The compression is applied to Y, flattening the distribution vertically to
                     // 60%.
                     position = new Vector3(
                         r * MathF.Sin(phi) * MathF.Cos(theta),
-                        r * MathF.Cos(phi) * compressionZ,
+                        r * MathF.Cos(phi) * compressionY,
                         r * MathF.Sin(phi) * MathF.Sin(theta)
                     );
 
