@@ -545,17 +545,15 @@ public partial class FlightModeState
             }
 
             // Special handling for Black Holes: spawn at a different distance
-            float spawnDistanceKm = 10000000f;
+            float spawnDistanceM = 10000000f;
             // WarpTarget is read again here and is still set, since FinalizeWarpExit clears it
             // only after the exit animation ends.
             if (_game.Galaxy.WarpTarget?.Type == StarType.BlackHole)
             {
-                spawnDistanceKm = 600000f;
+                spawnDistanceM = 600000f;
             }
 
-            // The kilometre figure is passed to MetersToWorld as it stands, so the spawn distance
-            // is scaled as if it were metres.
-            float distWorld = WorldConstants.MetersToWorld(spawnDistanceKm);
+            float distWorld = WorldConstants.MetersToWorld(spawnDistanceM);
             _playerShip.Position = systemDir * distWorld;
         }
     }

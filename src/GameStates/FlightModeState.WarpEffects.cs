@@ -37,13 +37,13 @@ public partial class FlightModeState : IGameState
             float angle = (float)(rand.NextDouble() * MathF.PI * 2);
             float distance = MathF.Max(screenWidth, screenHeight) * 0.6f; // Base distance from center
             float delay = (float)rand.NextDouble() * charge; // Stars appear at different times
-            float intensity = distance * (1f - delay * 0.3f); // Closer when delayed more
+            float radius = distance * (1f - delay * 0.3f); // Closer when delayed more
 
             // Pulsing effect
             float pulse = (float)(Time.TotalTime * 0.5f + i * 0.1f);
             Vector2 starPos = screenCenter + new Vector2(
-                MathF.Cos(angle + pulse) * intensity,
-                MathF.Sin(angle + pulse) * intensity
+                MathF.Cos(angle + pulse) * radius,
+                MathF.Sin(angle + pulse) * radius
             );
 
             if (starPos.X >= 0 && starPos.X <= screenWidth && starPos.Y >= 0 && starPos.Y <= screenHeight)
@@ -784,15 +784,15 @@ public partial class FlightModeState : IGameState
         float distance = Vector3.Distance(targetPos, playerPos);
 
         // Project target direction to screen
-        var targetWorldPos = Vector4.Transform(new Vector4(direction * 100000, 1), _camera.ViewMatrix * _camera.ProjectionMatrix);
-        bool isInFront = targetWorldPos.W > 0;
+        var targetClipPos = Vector4.Transform(new Vector4(direction * 100000, 1), _camera.ViewMatrix * _camera.ProjectionMatrix);
+        bool isInFront = targetClipPos.W > 0;
 
         // Default position if behind
         Vector2 targetScreenPos = screenCenter;
 
-        if (isInFront && targetWorldPos.W > 0)
+        if (isInFront && targetClipPos.W > 0)
         {
-            var ndc = new Vector3(targetWorldPos.X, targetWorldPos.Y, targetWorldPos.Z) / targetWorldPos.W;
+            var ndc = new Vector3(targetClipPos.X, targetClipPos.Y, targetClipPos.Z) / targetClipPos.W;
             // Maps NDC −1..1 to pixels, with Y flipped because screen Y grows downward.
             targetScreenPos = new Vector2(
                 (ndc.X + 1) * 0.5f * screenWidth,
