@@ -670,7 +670,6 @@ public partial class FlightModeState
     private void DrawSystemChartUI()
     {
         int viewportWidth = _graphicsDevice.Viewport.Width;
-        _ = _graphicsDevice.Viewport.Height; // viewportHeight not used in this method
         int panelWidth = 320;
         int panelHeight = 260;
         int panelX = viewportWidth - panelWidth - 20;
@@ -789,9 +788,9 @@ public partial class FlightModeState
                 // periodic.
                 float vibIntensity = WorldConstants.MetersToWorld(2f) * _blackHoleProximity * _blackHoleProximity;
                 var vibration = new Vector3(
-                    MathF.Sin((float)Time.TotalTime * 17f) * MathF.Cos((float)Time.TotalTime * 11f) * vibIntensity,
-                    MathF.Cos((float)Time.TotalTime * 19f) * MathF.Sin((float)Time.TotalTime * 13f) * vibIntensity,
-                    MathF.Sin((float)Time.TotalTime * 23f) * MathF.Cos((float)Time.TotalTime * 7f) * vibIntensity * 0.5f
+                    MathF.Sin(Time.TotalTime * 17f) * MathF.Cos(Time.TotalTime * 11f) * vibIntensity,
+                    MathF.Cos(Time.TotalTime * 19f) * MathF.Sin(Time.TotalTime * 13f) * vibIntensity,
+                    MathF.Sin(Time.TotalTime * 23f) * MathF.Cos(Time.TotalTime * 7f) * vibIntensity * 0.5f
                 );
                 targetPosition += new DVector3(vibration);
             }
@@ -825,9 +824,9 @@ public partial class FlightModeState
             {
                 float vibIntensity = WorldConstants.MetersToWorld(5f) * _blackHoleProximity * _blackHoleProximity;
                 var vibration = new Vector3(
-                    MathF.Sin((float)Time.TotalTime * 17f) * MathF.Cos((float)Time.TotalTime * 11f) * vibIntensity,
-                    MathF.Cos((float)Time.TotalTime * 19f) * MathF.Sin((float)Time.TotalTime * 13f) * vibIntensity,
-                    MathF.Sin((float)Time.TotalTime * 23f) * MathF.Cos((float)Time.TotalTime * 7f) * vibIntensity * 0.5f
+                    MathF.Sin(Time.TotalTime * 17f) * MathF.Cos(Time.TotalTime * 11f) * vibIntensity,
+                    MathF.Cos(Time.TotalTime * 19f) * MathF.Sin(Time.TotalTime * 13f) * vibIntensity,
+                    MathF.Sin(Time.TotalTime * 23f) * MathF.Cos(Time.TotalTime * 7f) * vibIntensity * 0.5f
                 );
                 baseTargetPosition += new DVector3(vibration);
             }

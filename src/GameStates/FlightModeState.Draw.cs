@@ -228,7 +228,7 @@ public partial class FlightModeState : IGameState
 
         // Sparks: the fixed seed keeps their angles from frame to frame; only the phase moves.
         var rand = new Random(7);
-        float time = (float)Time.TotalTime;
+        float time = Time.TotalTime;
         float maxRadius = MathF.Max(screenWidth, screenHeight) * 0.6f;
         int sparkCount = (int)(80 * glow);
         for (int i = 0; i < sparkCount; i++)

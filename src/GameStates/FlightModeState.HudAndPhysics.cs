@@ -769,7 +769,7 @@ public partial class FlightModeState : IGameState
         galaxy.PlayerGalaxyPosition = destinationStar.GalaxyPosition;
         
         // Set cooldown to prevent immediate re-teleportation
-        _wormholeCooldown = 3.0f;
+        _wormholeCooldown = WormholeCooldownTime;
         
         // Clear cached references
         _nearestMeshPlanet = null;

@@ -77,7 +77,7 @@ public partial class FlightModeState : IGameState
     {
         // The panel only shows within two planet radii of the surface; with no planet the limit
         // falls back to 0 and the null check below returns.
-        var maxShowAltitude = (float?)_nearestMeshPlanet?.Radius * 2 ?? 0;
+        var maxShowAltitude = _nearestMeshPlanet?.Radius * 2 ?? 0;
         if (_nearestMeshPlanet == null || _planetAltitude > maxShowAltitude) return;
 
         var panelWidth = 150;
@@ -125,8 +125,7 @@ public partial class FlightModeState : IGameState
         }
 
         // Highlight border
-        var accentY = panelY;
-        DrawGlitchedRect(new Rectangle(panelX, accentY, panelWidth, 2), barColor * 0.8f, 501);
+        DrawGlitchedRect(new Rectangle(panelX, panelY, panelWidth, 2), barColor * 0.8f, 501);
         DrawGlitchedRect(new Rectangle(panelX + panelWidth - 2, panelY, 2, panelHeight), barColor * 0.4f, 502);
 
         // Labels and Text

@@ -339,7 +339,7 @@ public partial class FlightModeState
             UpdateWarpTravel(dt, moveDirWorld, galaxyDir, targetPos, currentPos);
             // _warpExitTime only advances inside UpdateWarpTravel once CompleteInterstellarWarp or
             // a cancel has set _warpExiting. The exit lasts one second.
-            if (_warpExiting && _warpExitTime >= 1f)
+            if (_warpExiting && _warpExitTime >= WarpExitDuration)
             {
                 FinalizeWarpExit();
             }
@@ -347,7 +347,7 @@ public partial class FlightModeState
         else if (_warpExiting)
         {
             _warpExitTime += dt;
-            if (_warpExitTime >= 1f)
+            if (_warpExitTime >= WarpExitDuration)
             {
                 FinalizeWarpExit();
             }
@@ -437,7 +437,7 @@ public partial class FlightModeState
     private void UpdateWarpCharge(float dt, float alignment)
     {
         _warpChargeTime += dt;
-        if (_warpEngageTime < 1f) _warpEngageTime += dt;
+        if (_warpEngageTime < WarpEngageDuration) _warpEngageTime += dt;
         // Turning away mid-charge aborts the charge, so the player must hold alignment for the
         // whole of WarpChargeDuration.
         if (alignment < WarpAlignmentThreshold)
@@ -459,11 +459,11 @@ public partial class FlightModeState
     private void UpdateWarpTravel(float dt, Vector3 moveDirWorld, Vector3 galaxyDir, Vector3 targetGalaxyPos, Vector3 currentGalaxyPos)
     {
         _warpTime += dt;
-        if (_warpEngageTime < 1f) _warpEngageTime += dt;
+        if (_warpEngageTime < WarpEngageDuration) _warpEngageTime += dt;
         if (_warpExiting) _warpExitTime += dt;
 
         // Ramp up speed, capped at the maximum warp speed
-        _interstellarWarpSpeedLY += 0.5f * dt;
+        _interstellarWarpSpeedLY += WarpAccelerationLY * dt;
         _interstellarWarpSpeedLY = MathF.Min(_interstellarWarpSpeedLY, WarpMaxSpeedLY);
 
         float currentDistLY = Vector3.Distance(targetGalaxyPos, currentGalaxyPos);
@@ -641,7 +641,7 @@ public partial class FlightModeState
             Color panelGlow = Color.Lerp(new Color(10, 5, 20), orange * 0.3f, charge * 0.5f);
             _spriteBatch.Draw(_pixelTexture, new Rectangle(panelX - 3, panelY - 3, panelW + 6, panelH + 6), panelGlow * 0.5f);
             _spriteBatch.Draw(_pixelTexture, new Rectangle(panelX, panelY, panelW, panelH), new Color(10, 5, 20, 240));
-            float borderPulse = (MathF.Sin((float)Time.TotalTime * 4f + charge * 10f) + 1f) * 0.5f;
+            float borderPulse = (MathF.Sin(Time.TotalTime * 4f + charge * 10f) + 1f) * 0.5f;
             Color borderColor = Color.Lerp(orange * 0.5f, cyan, charge) * (0.5f + borderPulse * 0.5f);
             int borderW = 2 + (charge >= 1f ? 1 : 0);
             _spriteBatch.Draw(_pixelTexture, new Rectangle(panelX, panelY, panelW, borderW), borderColor);
@@ -678,7 +678,7 @@ public partial class FlightModeState
             {
                 float segPct = (float)i / segments;
                 Color segColor = Color.Lerp(Color.Orange, cyan, segPct);
-                float segPulse = (MathF.Sin((float)Time.TotalTime * 8f + i * 0.5f) + 1f) * 0.5f;
+                float segPulse = (MathF.Sin(Time.TotalTime * 8f + i * 0.5f) + 1f) * 0.5f;
                 segColor *= 0.8f + segPulse * 0.2f;
                 int x = barX + i * segW + 1;
                 _spriteBatch.Draw(_pixelTexture, new Rectangle(x, yOffset + 1, segW - 2, barH - 2), segColor);
@@ -700,7 +700,7 @@ public partial class FlightModeState
             yOffset += barH + 10;
             if (charge >= 1f)
             {
-                float readyPulse = (MathF.Sin((float)Time.TotalTime * 6f) + 1f) * 0.5f;
+                float readyPulse = (MathF.Sin(Time.TotalTime * 6f) + 1f) * 0.5f;
                 Color readyColor = Color.Lerp(cyan, Color.White, readyPulse);
                 string readyText = ">>> HYPERWARP READY - PRESS ENTER <<<";
                 _font.DrawTextWithShadow(_spriteBatch, readyText, new Vector2(centerX - readyText.Length * 3.5f, yOffset), readyColor, Color.Black);
@@ -709,7 +709,7 @@ public partial class FlightModeState
             {
                 int dotCount = (int)(Time.TotalTime * 3) % 4;
                 string dots = "CHARGING HYPERWARP" + new string('.', dotCount);
-                Color chargeTextColor = Color.Lerp(Color.Yellow, Color.Orange, (MathF.Sin((float)Time.TotalTime * 4f) + 1f) * 0.5f);
+                Color chargeTextColor = Color.Lerp(Color.Yellow, Color.Orange, (MathF.Sin(Time.TotalTime * 4f) + 1f) * 0.5f);
                 _font.DrawText(_spriteBatch, dots, new Vector2(centerX - 90, yOffset), chargeTextColor);
             }
             else

@@ -45,7 +45,7 @@ public partial class FlightModeState : IGameState
             DrawCircleOutline(position, markerSize / 2, color, 2);
             
             // Pulsing outer ring
-            float pulse = (MathF.Sin((float)Time.TotalTime * 4f) + 1f) * 0.5f;
+            float pulse = (MathF.Sin(Time.TotalTime * 4f) + 1f) * 0.5f;
             Color pulseColor = color * (0.5f + pulse * 0.5f);
             DrawCircleOutline(position, (int)(markerSize * (0.8f + pulse * 0.2f)), pulseColor, 1);
         }
@@ -207,7 +207,7 @@ public partial class FlightModeState : IGameState
         else if (isAligned)
         {
             string readyText = ">>> PRESS ENTER TO ENGAGE WARP <<<";
-            float pulse = (MathF.Sin((float)Time.TotalTime * 6f) + 1f) * 0.5f;
+            float pulse = (MathF.Sin(Time.TotalTime * 6f) + 1f) * 0.5f;
             Color readyColor = Color.Lerp(Color.Yellow, Color.Cyan, pulse);
             _font.DrawText(_spriteBatch, readyText, new Vector2(centerX - readyText.Length * 3.5f, yOffset), readyColor);
         }
@@ -284,7 +284,7 @@ public partial class FlightModeState : IGameState
         markerColor = Color.Lerp(markerColor, Color.White, 0.3f);
         
         // Pulsing effect for navigation target
-        float pulse = (MathF.Sin((float)Time.TotalTime * 3f) + 1f) * 0.5f;
+        float pulse = (MathF.Sin(Time.TotalTime * 3f) + 1f) * 0.5f;
         // Brightness stays between 70% and 100%, so the marker never fully fades while pulsing.
         float brightness = 0.7f + pulse * 0.3f;
         markerColor *= brightness;
@@ -623,7 +623,7 @@ public partial class FlightModeState : IGameState
         int centerX = barX + barWidth / 2;
         
         // Animated warp text
-        float pulse = (MathF.Sin((float)Time.TotalTime * 3f) + 1f) * 0.5f;
+        float pulse = (MathF.Sin(Time.TotalTime * 3f) + 1f) * 0.5f;
         string warpText = ">>> WARPING TO " + target.Name.ToUpper() + " <<<";
         Color textColor = Color.Lerp(Color.Cyan, Color.White, pulse * 0.3f);
         _font.DrawTextWithShadow(_spriteBatch, warpText, new Vector2(centerX - warpText.Length * 3.5f, yOffset), textColor, Color.Black);
@@ -647,7 +647,7 @@ public partial class FlightModeState : IGameState
         
         for (int i = 0; i < filledSegments; i++)
         {
-            float shimmer = (MathF.Sin((float)Time.TotalTime * 8f + i * 0.3f) + 1f) * 0.5f;
+            float shimmer = (MathF.Sin(Time.TotalTime * 8f + i * 0.3f) + 1f) * 0.5f;
             Color segmentColor = Color.Lerp(Color.Cyan, Color.White, shimmer * 0.3f);
             _spriteBatch.Draw(_pixelTexture, new Rectangle(progressBarX + i * segmentWidth + 1, yOffset + 1, segmentWidth - 2, progressBarHeight - 2), segmentColor);
         }
@@ -694,7 +694,7 @@ public partial class FlightModeState : IGameState
         }
         
         // Pulsing ETA
-        float etaPulse = (MathF.Sin((float)Time.TotalTime * 2f) + 1f) * 0.5f;
+        float etaPulse = (MathF.Sin(Time.TotalTime * 2f) + 1f) * 0.5f;
         Color pulsingEtaColor = Color.Lerp(etaColor, Color.White, etaPulse * 0.2f);
         _font.DrawTextWithShadow(_spriteBatch, etaText, new Vector2(centerX - etaText.Length * 3.5f, yOffset), pulsingEtaColor, Color.Black);
         yOffset += 18;

@@ -139,7 +139,7 @@ public partial class FlightModeState : IGameState
             _chatMessages.RemoveAt(0);
 
         // Reset fade timer when new message arrives
-        _chatFadeTimer = 8f; // Show for 8 seconds
+        _chatFadeTimer = ChatFadeDelay; // Show for 8 seconds
     }
 
     private void UpdateChatInput()
@@ -349,7 +349,7 @@ public partial class FlightModeState : IGameState
             if (_game.NetworkManager?.IsMultiplayer == true)
             {
                 _chatInputActive = true;
-                _chatFadeTimer = 8f; // Keep chat visible
+                _chatFadeTimer = ChatFadeDelay; // Keep chat visible
                 InputManager.ReleaseMouse(); // Release mouse for chat input
                 _game.IsMouseVisible = true;
                 // Returning here keeps the T press from also being read as flight input on the

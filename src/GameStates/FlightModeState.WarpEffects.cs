@@ -40,7 +40,7 @@ public partial class FlightModeState : IGameState
             float radius = distance * (1f - delay * 0.3f); // Closer when delayed more
 
             // Pulsing effect
-            float pulse = (float)(Time.TotalTime * 0.5f + i * 0.1f);
+            float pulse = (Time.TotalTime * 0.5f + i * 0.1f);
             Vector2 starPos = screenCenter + new Vector2(
                 MathF.Cos(angle + pulse) * radius,
                 MathF.Sin(angle + pulse) * radius
@@ -64,7 +64,7 @@ public partial class FlightModeState : IGameState
             int ringCount = 3;
             for (int i = 0; i < ringCount; i++)
             {
-                float ringTime = ((float)Time.TotalTime * 2f + i * 1.5f) % 3f / 3f;
+                float ringTime = (Time.TotalTime * 2f + i * 1.5f) % 3f / 3f;
                 float ringRadius = ringTime * MathF.Max(screenWidth, screenHeight) * 0.4f;
                 float ringAlpha = (1f - ringTime) * ringPulse * 0.3f;
 
@@ -86,7 +86,7 @@ public partial class FlightModeState : IGameState
     {
         if (intensity < 0.01f) return;
 
-        float time = (float)Time.TotalTime;
+        float time = Time.TotalTime;
         // With a fixed seed every frame replays the same random sequence, so stars keep their
         // place from frame to frame. Adding, removing or reordering NextDouble calls below
         // reshuffles every star.
@@ -399,7 +399,7 @@ public partial class FlightModeState : IGameState
         // The seeds are 142, 242 and 342 for thickness 1, 2 and 3. Two layers with the same
         // thickness would draw identical angles.
         Random rand = new Random(42 + thickness * 100);
-        float time = (float)Time.TotalTime * speed;
+        float time = Time.TotalTime * speed;
 
         float maxRadius = MathF.Max(screenWidth, screenHeight) * 0.7f;
 
@@ -446,7 +446,7 @@ public partial class FlightModeState : IGameState
         Random rand = new Random(123);
         int swirlCount = 8;
 
-        float time = (float)Time.TotalTime;
+        float time = Time.TotalTime;
         for (int i = 0; i < swirlCount; i++)
         {
             float baseAngle = (float)i / swirlCount * MathF.PI * 2;
@@ -488,7 +488,7 @@ public partial class FlightModeState : IGameState
         float progress, GalaxyType destinationType)
     {
         int galaxyCount = 5; // Number of galaxies to pass
-        float time = (float)Time.TotalTime;
+        float time = Time.TotalTime;
 
         // Draw galaxies appearing in sequence as progress increases
         for (int i = 0; i < galaxyCount; i++)
@@ -591,7 +591,7 @@ public partial class FlightModeState : IGameState
         float progress, float intensity)
     {
         int ringCount = 6;
-        float time = (float)Time.TotalTime;
+        float time = Time.TotalTime;
         float maxRingRadius = MathF.Max(screenWidth, screenHeight) * 0.5f;
 
         for (int i = 0; i < ringCount; i++)
@@ -688,7 +688,7 @@ public partial class FlightModeState : IGameState
         // Speed indicator at top center - shows current speed based on ramp
         float currentSpeed = 0.3f + MathF.Sin(transitProgress * MathF.PI) * 1.2f;
         string speedText = $"SPEED: {currentSpeed:F1}x LIGHTSPEED";
-        float speedPulse = (MathF.Sin((float)Time.TotalTime * 10f) + 1) * 0.5f;
+        float speedPulse = (MathF.Sin(Time.TotalTime * 10f) + 1) * 0.5f;
         Color speedColor = Color.Lerp(new Color(50, 200, 255), Color.White, speedPulse * currentSpeed / 1.5f);
         _font.DrawTextWithShadow(_spriteBatch, speedText,
             new Vector2(centerX - speedText.Length * 3.5f, 60),
@@ -696,7 +696,7 @@ public partial class FlightModeState : IGameState
 
         // Status text
         string statusText = ">>> HYPERWARP TRANSIT <<<";
-        float statusPulse = (MathF.Sin((float)Time.TotalTime * 4f) + 1) * 0.5f;
+        float statusPulse = (MathF.Sin(Time.TotalTime * 4f) + 1) * 0.5f;
         Color statusColor = Color.Lerp(new Color(255, 150, 50), Color.White, statusPulse);
         _font.DrawTextWithShadow(_spriteBatch, statusText,
             new Vector2(centerX - statusText.Length * 3.5f, 90),
@@ -727,7 +727,7 @@ public partial class FlightModeState : IGameState
             float t = (float)i / segments;
             Color segColor = Color.Lerp(new Color(255, 100, 50), new Color(50, 200, 255), t);
             // Pulse effect
-            float pulse = (MathF.Sin((float)Time.TotalTime * 12f + i * 0.3f) + 1) * 0.5f;
+            float pulse = (MathF.Sin(Time.TotalTime * 12f + i * 0.3f) + 1) * 0.5f;
             segColor = Color.Lerp(segColor, Color.White, pulse * 0.3f);
 
             _spriteBatch.Draw(_pixelTexture,
@@ -825,10 +825,7 @@ public partial class FlightModeState : IGameState
             }
             else if (_warpExiting)
             {
-                var exitScreenWidth = _graphicsDevice.Viewport.Width;
-                var exitScreenHeight = _graphicsDevice.Viewport.Height;
-                var exitScreenCenter = new Vector2(exitScreenWidth / 2f, exitScreenHeight / 2f);
-                DrawWarpTransitionEffects(exitScreenWidth, exitScreenHeight, exitScreenCenter);
+                DrawWarpTransitionEffects(screenWidth, screenHeight, screenCenter);
             }
         }
         else

@@ -486,7 +486,7 @@ namespace StarmadeRemake.GameStates
         {
             // The aspect ratio is taken only on Enter. A viewport resize while the map is open
             // keeps the old aspect.
-            float aspectRatio = (float)_graphicsDevice.Viewport.AspectRatio;
+            float aspectRatio = _graphicsDevice.Viewport.AspectRatio;
             _projectionMatrix = Matrix.CreatePerspectiveFieldOfView(
                 FieldOfView,
                 aspectRatio,

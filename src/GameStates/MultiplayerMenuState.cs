@@ -428,7 +428,7 @@ public class MultiplayerMenuState : IGameState
 
         // An unparseable port, such as an empty field, falls back to 27015 silently.
         if (!int.TryParse(_hostPort, out var port))
-            port = 27015;
+            port = NetworkManager.DefaultPort;
 
         // The hosted galaxy uses the current galaxy's seed if one exists; otherwise each host
         // session gets a fresh random seed.
@@ -451,7 +451,7 @@ public class MultiplayerMenuState : IGameState
         _networkManager.SetPlayerName(_playerName);
 
         if (!int.TryParse(_hostPort, out var port))
-            port = 27015;
+            port = NetworkManager.DefaultPort;
 
         if (_networkManager.Connect(_hostAddress, port))
         {
@@ -632,7 +632,7 @@ public class MultiplayerMenuState : IGameState
         fieldY += 60;
         // This label always shows 27015, even when StartHosting uses a different port from
         // _hostPort.
-        _font!.DrawText(spriteBatch, $"Port: {27015}", new Vector2(labelX, fieldY), HudDim);
+        _font!.DrawText(spriteBatch, $"Port: {NetworkManager.DefaultPort}", new Vector2(labelX, fieldY), HudDim);
 
         // Menu buttons
         var menuY = fieldY + 40;
@@ -697,7 +697,7 @@ public class MultiplayerMenuState : IGameState
         {
             // Sin(t·5) changes sign every π/5 ≈ 0.63 s, so the cursor blinks with a period of
             // about 1.26 s.
-            var cursorPhase = MathF.Sin((float)Time.TotalTime * 5f);
+            var cursorPhase = MathF.Sin(Time.TotalTime * 5f);
             displayValue += cursorPhase > 0 ? "_" : " ";
         }
         _font!.DrawText(spriteBatch, displayValue, new Vector2(x + 8, y + 24), Color.White);

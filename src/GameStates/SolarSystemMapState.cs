@@ -255,7 +255,7 @@ namespace StarmadeRemake.GameStates
             if (InputManager.IsLeftMousePressed() && _hoveredBody != null)
             {
                 // Game time is used here, the same clock that _lastClickTime is set from.
-                float currentTime = (float)Time.TotalTime;
+                float currentTime = Time.TotalTime;
 
                 // Check for double-click (same body within time window)
                 if (_lastClickedBody == _hoveredBody && (currentTime - _lastClickTime) < DoubleClickTime)
@@ -737,7 +737,7 @@ namespace StarmadeRemake.GameStates
                 if (!IsOnScreen(screenPos, 50f)) continue;
 
                 // Animated wormhole marker - purple/violet swirl
-                float pulse = (MathF.Sin((float)Time.TotalTime * 2f) + 1f) * 0.5f;
+                float pulse = (MathF.Sin(Time.TotalTime * 2f) + 1f) * 0.5f;
                 float baseSize = 12f;
                 float displaySize = baseSize + pulse * 4f;
 
@@ -746,7 +746,7 @@ namespace StarmadeRemake.GameStates
                 {
                     // Each dot moves at its own speed and starts a third of a turn after the one
                     // before.
-                    float angle = (float)Time.TotalTime * (1f + i * 0.3f) + i * MathHelper.TwoPi / 3f;
+                    float angle = Time.TotalTime * (1f + i * 0.3f) + i * MathHelper.TwoPi / 3f;
                     float swirlRadius = displaySize * 0.6f;
                     Vector2 swirlOffset = new Vector2(MathF.Cos(angle), MathF.Sin(angle)) * swirlRadius;
                     Color swirlColor = Color.Lerp(wormhole.PrimaryColor, wormhole.SecondaryColor, i / 3f);

@@ -504,7 +504,7 @@ public class UniverseMapState : IGameState
         {
             // The pulse runs from 0 to 1 at 3 radians per second, so the ring radius swings by 3
             // pixels roughly every 2.1 seconds.
-            float pulse = (MathF.Sin((float)Time.TotalTime * 3f) + 1f) * 0.5f;
+            float pulse = (MathF.Sin(Time.TotalTime * 3f) + 1f) * 0.5f;
             DrawCircle(screenPos, (int)(size + 6 + pulse * 3), HyperwarpTargetColor, 2);
         }
 

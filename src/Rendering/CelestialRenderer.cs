@@ -58,9 +58,9 @@ namespace StarmadeRemake.Rendering
         // Asteroid geometry (pre-generated variations)
         private const int AsteroidVariations = 8;
         private const int AsteroidSegments = 12;
-        private VertexBuffer?[] _asteroidVertexBuffers = new VertexBuffer?[8];
-        private IndexBuffer?[] _asteroidIndexBuffers = new IndexBuffer?[8];
-        private int[] _asteroidPrimitiveCounts = new int[8];
+        private VertexBuffer?[] _asteroidVertexBuffers = new VertexBuffer?[AsteroidVariations];
+        private IndexBuffer?[] _asteroidIndexBuffers = new IndexBuffer?[AsteroidVariations];
+        private int[] _asteroidPrimitiveCounts = new int[AsteroidVariations];
         
         // Time for animations
         private float _time;

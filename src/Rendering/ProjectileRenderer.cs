@@ -58,7 +58,7 @@ public class ProjectileRenderer : IDisposable
         {
             // Drawing stops once fewer than 8 vertex slots remain; bolts past that point are not
             // drawn this frame.
-            if (_vertexCount >= _vertices.Length - 8) break;
+            if (_vertexCount >= _vertices.Length - VerticesPerProjectile) break;
             AddProjectileVertices(proj, camera);
         }
 

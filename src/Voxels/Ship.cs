@@ -653,7 +653,7 @@ public class Ship
                         writer.Put((byte)x);
                         writer.Put((byte)y);
                         writer.Put((byte)z);
-                        writer.Put((ushort)block.TypeId);
+                        writer.Put(block.TypeId);
                         writer.Put(block.Health);
                         writer.Put(block.Rotation);
                     }
