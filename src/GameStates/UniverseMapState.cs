@@ -684,12 +684,7 @@ public class UniverseMapState : IGameState
         int screenHeight = _graphicsDevice.Viewport.Height;
         var center = new Vector2(screenWidth / 2f, screenHeight / 2f);
 
-        // Project universe position relative to camera
-        var relativePos = universePos - _mapCameraPos;
-
-        // Apply rotation (inverse of camera rotation)
-        var rotation = Matrix.CreateRotationY(_mapYaw) * Matrix.CreateRotationX(_mapPitch);
-        var rotatedPos = Vector3.Transform(relativePos, rotation);
+        var rotatedPos = ToCameraSpace(universePos);
 
         // Project to screen (simple perspective)
         float fov = MathHelper.PiOver4;
@@ -719,10 +714,12 @@ public class UniverseMapState : IGameState
         return center + new Vector2(screenX, screenY);
     }
 
-    private float CameraDepth(Vector3 universePos)
+    private Vector3 ToCameraSpace(Vector3 universePos)
     {
+        // Project universe position relative to camera, then apply the inverse of the camera
+        // rotation
         var rotation = Matrix.CreateRotationY(_mapYaw) * Matrix.CreateRotationX(_mapPitch);
-        return Vector3.Transform(universePos - _mapCameraPos, rotation).Z;
+        return Vector3.Transform(universePos - _mapCameraPos, rotation);
     }
 
     // Just beyond UniverseToScreen's near depth of 1, so a clipped end never rounds behind it
@@ -730,7 +727,7 @@ public class UniverseMapState : IGameState
 
     private bool TryProjectSegment(Vector3 a, Vector3 b, out Vector2 screenA, out Vector2 screenB)
     {
-        float za = CameraDepth(a), zb = CameraDepth(b);
+        float za = ToCameraSpace(a).Z, zb = ToCameraSpace(b).Z;
         screenA = screenB = default;
         if (za < ClipDepth && zb < ClipDepth) return false;
         if (za < ClipDepth) a = Vector3.Lerp(a, b, (ClipDepth - za) / (zb - za));
