@@ -1546,17 +1546,18 @@ public class Game1 : Game
                 return;
             }
             
+            // The world is built if needed before the ship is applied, since building it places
+            // the ship beside a planet; if it still cannot be built, only the ship and inventory
+            // are restored.
+            if (_galaxy == null)
+                InitializeGameWorld();
+
             SaveManager.ApplyToShip(saveData, _playerShip);
             
             if (saveData.ShipVelocity != null)
             {
                 _shipController.SetVelocity(saveData.ShipVelocity.ToVector3());
             }
-
-            // The world is built if needed before galaxy data is applied; if it still cannot be
-            // built, only the ship and inventory are restored.
-            if (_galaxy == null)
-                InitializeGameWorld();
 
             if (_galaxy != null)
             {
@@ -1609,7 +1610,7 @@ public class Game1 : Game
             if (saveData == null)
                 return false;
 
-            // Unlike quick load, the world is built before the ship is applied.
+            // As in quick load, the world is built before the ship is applied.
             if (_galaxy == null || _universe == null)
                 InitializeGameWorld();
 

@@ -73,6 +73,14 @@ public class BuildModeTests
         Assert.True(ship.GetBlockAt(new Point3(3, 0, 0)).IsAir);
         Assert.True(ship.GetBlockAt(new Point3(-3, 0, 0)).IsAir);
 
+        // Each armor lists its own slope, corner and inner corner, with its own stats.
+        foreach (var armor in new[] { BlockDatabase.HEAVY_ARMOR_ID, BlockDatabase.LIGHT_ARMOR_ID })
+        {
+            var variants = BlockDatabase.GetSlopeVariants(armor).Select(id => BlockDatabase.GetBlockType(id)!).ToList();
+            Assert.Equal(new byte[] { 1, 2, 3 }, variants.Select(v => v.SlopeVariant));
+            Assert.All(variants, v => Assert.Equal((armor, BlockDatabase.GetBlockType(armor)!.MaxHealth), (v.BaseBlockId, v.MaxHealth)));
+        }
+
         // The palette comes back from its file without ids the block database doesn't know.
         string? oldConfig = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
         // ApplicationData resolves only to a folder that exists.

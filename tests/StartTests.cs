@@ -1,3 +1,5 @@
+using System.Reflection;
+using Microsoft.Xna.Framework;
 using StarmadeRemake;
 using StarmadeRemake.Core;
 using StarmadeRemake.GameStates;
@@ -25,6 +27,14 @@ public class StartTests
         Frames(game, 3);
         // The boot logo isn't there, so the boot screen hands over to the menu at once.
         Assert.IsType<MainMenuState>(game.StateManager.CurrentState);
+
+        // Quick load (F9) at the menu, before the world is built, keeps the saved ship position.
+        var quick = SaveManager.CreateSaveData(game.PlayerShip, Vector3.Zero, null, new Inventory(), "QuickSave_menu");
+        quick.ShipPosition = new Vector3SaveData(new Vector3(0, 3000, 0));
+        Assert.True(SaveManager.Save(quick));
+        typeof(Game1).GetMethod("PerformQuickLoad", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(game, null);
+        Assert.NotNull(game.Galaxy);
+        Assert.Equal(new Vector3(0, 3000, 0), game.PlayerShip.Position);
 
         // NEW GAME, as the menu item does it.
         game.StateManager.SwitchToImmediate<FlightModeState>();

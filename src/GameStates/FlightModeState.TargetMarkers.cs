@@ -352,19 +352,13 @@ public partial class FlightModeState : IGameState
         int screenHeight = _graphicsDevice.Viewport.Height;
         
         // Project onto screen edge
-        Vector3 forward = _camera.Forward;
         Vector3 right = _camera.Right;
         Vector3 up = _camera.Up;
         
+        // Unlike a projection, these dot products are not mirrored for a target behind the
+        // camera, so they already point the arrow toward it.
         float screenX = Vector3.Dot(toTarget, right);
         float screenY = Vector3.Dot(toTarget, up);
-        
-        // Behind camera check
-        if (Vector3.Dot(toTarget, forward) < 0)
-        {
-            screenX = -screenX;
-            screenY = -screenY;
-        }
         
         // Normalize to screen edge
         float len = MathF.Sqrt(screenX * screenX + screenY * screenY);
@@ -441,7 +435,7 @@ public partial class FlightModeState : IGameState
     }
     
     /// <summary>
-    /// Units step up at each thousandfold. For example, 2,500,000 m shows as "2.50 M km" and 750 m
+    /// Units step up at each thousandfold. For example, 2,500,000 m shows as "2.50 Mm" and 750 m
     /// shows as "750 m". N formatting uses the current culture's group separator.
     /// </summary>
     private string FormatNavDistance(float worldUnits)
@@ -453,8 +447,8 @@ public partial class FlightModeState : IGameState
         if (meters < 1000000)
             return $"{meters / 1000:N1} km";
         if (meters < 1e9)
-            return $"{meters / 1e6:N2} M km";
-        return $"{meters / 1e9:N2} B km";
+            return $"{meters / 1e6:N2} Mm";
+        return $"{meters / 1e9:N2} Gm";
     }
     
     /// <summary>

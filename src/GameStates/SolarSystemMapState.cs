@@ -147,7 +147,7 @@ namespace StarmadeRemake.GameStates
             }
 
             // Toggle options
-            if (InputManager.IsKeyPressed(Keys.A))
+            if (InputManager.IsKeyPressed(Keys.T))
             {
                 _showAsteroids = !_showAsteroids;
                 // The list is rebuilt right after the toggle so that picking and drawing match the
@@ -445,8 +445,9 @@ namespace StarmadeRemake.GameStates
                 Vector2 screenStart = WorldToScreen(new Vector2(x, gridMinY));
                 Vector2 screenEnd = WorldToScreen(new Vector2(x, gridMaxY));
 
-                // A line is drawn only if one of its end points is on screen.
-                if (IsOnScreen(screenStart) || IsOnScreen(screenEnd))
+                // The bounds are snapped outward past the screen edges, so a line is drawn when
+                // its X lies on screen.
+                if (screenStart.X >= 0 && screenStart.X <= screenWidth)
                 {
                     DrawLine(screenStart, screenEnd, GridColor, 1);
                 }
@@ -461,7 +462,7 @@ namespace StarmadeRemake.GameStates
                 Vector2 screenStart = WorldToScreen(new Vector2(gridMinX, y));
                 Vector2 screenEnd = WorldToScreen(new Vector2(gridMaxX, y));
 
-                if (IsOnScreen(screenStart) || IsOnScreen(screenEnd))
+                if (screenStart.Y >= 0 && screenStart.Y <= screenHeight)
                 {
                     DrawLine(screenStart, screenEnd, GridColor, 1);
                 }
@@ -906,7 +907,7 @@ namespace StarmadeRemake.GameStates
             y += lineHeight;
             _font.DrawText(_spriteBatch, "P - Center on player", new Vector2(x + 5, y), Color.Gray);
             y += lineHeight;
-            _font.DrawText(_spriteBatch, "A - Toggle asteroids", new Vector2(x + 5, y), Color.Gray);
+            _font.DrawText(_spriteBatch, "T - Toggle asteroids", new Vector2(x + 5, y), Color.Gray);
             y += lineHeight;
             _font.DrawText(_spriteBatch, "O - Toggle orbits", new Vector2(x + 5, y), Color.Gray);
             y += lineHeight;

@@ -170,7 +170,6 @@ public class NavigationHUD
         var relativePos = body.WorldPosition.ToRelativeVector3(new DVector3(playerPosition));
 
         // Get screen direction (normalized)
-        var forward = camera.Forward;
         // Uses the camera's own axes rather than the projected position, because projection is
         // meaningless for points behind the camera.
         var right = camera.Right;
@@ -179,18 +178,8 @@ public class NavigationHUD
         // Project onto screen plane
         float screenX = Vector3.Dot(relativePos, right);
         float screenY = Vector3.Dot(relativePos, up);
-        // The sign of the forward component tells whether the body is in front of or behind the
-        // viewer.
-        float forwardDot = Vector3.Dot(relativePos, forward);
-
-        // If behind camera, flip direction
-        if (forwardDot < 0)
-        {
-            // The projection of a point behind the camera lands mirrored, so both axes are negated
-            // to point the arrow the other way.
-            screenX = -screenX;
-            screenY = -screenY;
-        }
+        // These dot products are not mirrored for a body behind the camera, unlike a projection,
+        // so they already point the arrow toward it.
 
         // Normalize for arrow direction
         float len = MathF.Sqrt(screenX * screenX + screenY * screenY);

@@ -190,7 +190,9 @@ public class PulsarRenderer : IDisposable
         var oldDepth = _device.DepthStencilState;
         var oldBlend = _device.BlendState;
 
-        _device.RasterizerState = RasterizerState.CullCounterClockwise;
+        // The sphere's triangles wind counter-clockwise seen from outside, so the clockwise ones
+        // are the far side's.
+        _device.RasterizerState = RasterizerState.CullClockwise;
         _device.DepthStencilState = DepthStencilState.Default;
         _device.BlendState = BlendState.Opaque;
 

@@ -27,7 +27,7 @@ namespace StarmadeRemake.Voxels
 
         private const int TILE_SIZE = 16;
 
-        // Slope variant ID offset - variants are stored as BASE_ID + 1000 + variantIndex
+        // Slope variant ID offset - variants are stored as BASE_ID + 1000 * (variantIndex + 1)
         private const ushort SLOPE_VARIANT_OFFSET = 1000;
         private const ushort MAX_SLOPE_VARIANTS = 3; // Slope, Corner, InnerCorner
 
@@ -270,10 +270,10 @@ namespace StarmadeRemake.Voxels
             
             for (byte variant = 0; variant < variantSuffixes.Length && variant < MAX_SLOPE_VARIANTS; variant++)
             {
-                // Variant ids are 1000 + base id + index, so ranges for neighbouring bases
-                // overlap. For example Hull (1) uses 1001-1003 while Glass (2) with slopes would
-                // use 1002-1004, and the later registration overwrites the shared ids.
-                ushort variantId = (ushort)(SLOPE_VARIANT_OFFSET + baseId + variant);
+                // Variant ids are base id + 1000 * (index + 1), so neighbouring bases never share
+                // one. For example Hull (1) uses 1001, 2001 and 3001, and Heavy Armor (12) 1012,
+                // 2012 and 3012.
+                ushort variantId = (ushort)(SLOPE_VARIANT_OFFSET * (variant + 1) + baseId);
                 
                 var slopeBlock = new BlockType
                 {
@@ -327,7 +327,7 @@ namespace StarmadeRemake.Voxels
                 return blockType.BaseBlockId;
             
             // Extract base from variant ID
-            return (ushort)(blockId - SLOPE_VARIANT_OFFSET);
+            return (ushort)(blockId % SLOPE_VARIANT_OFFSET);
         }
 
         /// <summary>
@@ -349,12 +349,11 @@ namespace StarmadeRemake.Voxels
         /// </summary>
         public static IEnumerable<ushort> GetSlopeVariants(ushort baseBlockId)
         {
-            // This assumes the same id layout as GenerateSlopeVariants. Ids that another base's
-            // variants occupy through overlap would be listed here too.
+            // This assumes the same id layout as GenerateSlopeVariants.
             ushort variantStartId = (ushort)(baseBlockId + SLOPE_VARIANT_OFFSET);
             for (byte variant = 0; variant < MAX_SLOPE_VARIANTS; variant++)
             {
-                ushort variantId = (ushort)(variantStartId + variant);
+                ushort variantId = (ushort)(variantStartId + SLOPE_VARIANT_OFFSET * variant);
                 if (_blockTypes.ContainsKey(variantId))
                     yield return variantId;
             }
